@@ -1489,7 +1489,9 @@ namespace TestPlayer
                                             if ((bFirst == true) && (bChannelsNo == 2) && (dwTestChannelNo <= 0x20000))
                                             {
                                                 adpcmfile.ADPCMType = ADPCMFile.ADPCM_TYPE.MIB;
-                                                adpcmfile.Interleave = 0;
+                                                // dwTestChannelNo counts from the frame after the
+                                                // first channel's silent first frame.
+                                                adpcmfile.Interleave = dwTestChannelNo + 16;
                                                 adpcmfile.NbOfChannels = 2;
                                                 adpcmfile.SampleRate = 44100;
                                                 adpcmfile.StartOffset = i64ChannelStart;
