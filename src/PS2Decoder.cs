@@ -89,7 +89,7 @@ namespace TestPlayer
                     ADPCMFile.ChannelLeft.InputFileReadOffset += ADPCMFile.Interleave;
                 }
 
-                if (ADPCMFile.Interleave == 16 && ADPCMFile.NbOfChannels == 2)
+                if (ADPCMFile.Interleave == 16 && ADPCMFile.NbOfChannels == 2 && ADPCMFile.ChannelLeft.InputFileReadOffset != ADPCMFile.ChannelLeft.StartOffset)
                 {
                     ADPCMFile.ChannelLeft.InputFileReadOffset += ADPCMFile.Interleave;
                 }
