@@ -22,9 +22,9 @@ namespace TestPlayer.Tests
 		public Data To(int offset) => Zeros(offset - Bytes.Count);
 		public Data Repeat(int count, Func<Data, Data> part) { for (int i = 0; i < count; i++) part(this); return this; }
 
-		/// <summary>A PS-ADPCM frame with filter 0 and shift 0: its 28 samples are nibble × 4096,
-		/// low nibble first.</summary>
-		public Data Vag(byte nibbles, byte flag = 0) => Add(0x00, flag).Add(Fill(14, nibbles));
+		/// <summary>A PS-ADPCM frame with filter 0: its 28 samples are nibble × 4096 >> shift, low
+		/// nibble first.</summary>
+		public Data Vag(byte nibbles, byte flag = 0, byte shift = 0) => Add(shift, flag).Add(Fill(14, nibbles));
 
 		public static byte[] Fill(int count, byte value) { byte[] bytes = new byte[count]; for (int i = 0; i < count; i++) bytes[i] = value; return bytes; }
 
