@@ -94,7 +94,7 @@ namespace TestPlayer
 				ADPCMFile.ChannelRight.StepSize=StepTable[ADPCMFile.ChannelRight.Index];
 				i+=4;
 			}
-			for( int l=0; l<16; l++)
+			for( int l=0; l<8; l++)
 			{
 				// Eight codes are taken from each 32-bit little-endian word, low nibble first.
 				Code= buffer[i] + (buffer[i+1]<<8) + (buffer[i+2]<<16) + (buffer[i+3]<<24);
@@ -109,7 +109,7 @@ namespace TestPlayer
 				{
 					i+=4;
 					Code= buffer[i] + (buffer[i+1]<<8) + (buffer[i+2]<<16) + (buffer[i+3]<<24);
-					for( int k=0; k<16; k++)
+					for( int k=0; k<8; k++)
 					{
 						ADPCMFile.ChannelRight.ChannelBuffer[ADPCMFile.ChannelRight.OutputBufferWriteOffset] = (TXboxAdpcmDecoder_DecodeSample(Code&0x0f, ADPCMFile.ChannelRight));
 						ADPCMFile.ChannelRight.OutputBufferWriteOffset++;
