@@ -1137,7 +1137,7 @@ namespace TestPlayer
                                 if (ReadInt(ref ripbuffer, dwTempDouble + 20) == 0x0069)
                                 { //xbox wave
                                     adpcmfile = new ADPCMFile();
-                                    adpcmfile.NbOfChannels = (uint)ReadInt(ref ripbuffer, dwTempDouble + 36);
+                                    adpcmfile.NbOfChannels = (uint)ReadInt(ref ripbuffer, dwTempDouble + 22);
                                     adpcmfile.SourcePath = sFullPath;
                                     adpcmfile.StartOffset = fileSourceBinary.BaseStream.Position - dwLoopSize + dwTempDouble;
                                     adpcmfile.ADPCMType = ADPCMFile.ADPCM_TYPE.XBOXWAVE;
