@@ -453,7 +453,10 @@ namespace TestPlayer
 				else if (chartmp[0] == 'S' && chartmp[1] == 'C' && chartmp[2] == 'E' && chartmp[3] == 'l')
 				{
 					if (!ADPCMFile.PlayContinuous)
-						return 0;
+					{
+						ADPCMFile.ChannelLeft.InputFileReadOffset = flagtmp;
+						return (int)ADPCMFile.ChannelLeft.OutputBufferWriteOffset * 2 * (int)ADPCMFile.NbOfChannels;
+					}
 
 					if (GotMPF)
 					{
