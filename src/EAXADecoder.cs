@@ -483,13 +483,13 @@ namespace TestPlayer
 						byte[] Tmp = new byte[8192];
 						bool bStopSearch = false;
 
-						ADPCMFile.ChannelLeft.FileBinaryReader.Read(Tmp, 0, 8192);
+						int read = ADPCMFile.ChannelLeft.FileBinaryReader.Read(Tmp, 0, 8192);
 						for (int i = 0; i < 8188; i++)
 						{
 							if (Tmp[i] == 'S' && Tmp[i + 1] == 'C' && Tmp[i + 2] == 'D' && Tmp[i + 3] == 'l')
 							{
 								bStopSearch = true;
-								ADPCMFile.ChannelLeft.InputFileReadOffset = (uint)(ADPCMFile.ChannelLeft.FileBinaryReader.BaseStream.Position - 8192 + i);
+								ADPCMFile.ChannelLeft.InputFileReadOffset = (uint)(ADPCMFile.ChannelLeft.FileBinaryReader.BaseStream.Position - read + i);
 								ADPCMFile.ChannelLeft.FileBinaryReader.BaseStream.Position = ADPCMFile.ChannelLeft.InputFileReadOffset;
 								break;
 							}
