@@ -472,7 +472,7 @@ namespace TestPlayer
 				}
 				if (bytesread ==0)
 				{
-					return 0;
+					return ((int)_AdpcmFile.ChannelLeft.OutputBufferWriteOffset * (2*(int)_AdpcmFile.NbOfChannels));
 				}
 			}			
 			while ( _AdpcmFile.ChannelLeft.OutputBufferWriteOffset < _AdpcmFile.BufferLength/(4*_AdpcmFile.NbOfChannels) );
