@@ -34,5 +34,20 @@ namespace TestPlayer.Tests
 			Assert.Equal("tone", vag.FileName);
 			Assert.Equal(path, vag.SourcePath);
 		}
+
+		[Fact]
+		public void OpenListsEveryStreamOfAFileWithItsOwnValues()
+		{
+			Data data = new Data().To(0x1000);
+			VagHeader(data, 0x800, 22050, "tone").Repeat(0x80, d => d.Vag(0x21));
+			data.To(0x3000).Text("Svag").LE(0x800).LE(44100).LE(2).LE(0x400).To(0x3800).Repeat(0x80, d => d.Vag(0x12));
+			List<Entry> found = new List<Entry>();
+			Player.Open(data.To(0x10000).Save("two.bin"), new Ripper(), found.Add, (value, max) => { });
+
+			Assert.Equal(new[] { ADPCMFile.ADPCM_TYPE.MONO_VAG, ADPCMFile.ADPCM_TYPE.SVAG }, found.Select(e => e.ADPCMFile.ADPCMType).ToArray());
+			Assert.Equal(new[] { 0x1000L, 0x3000 }, found.Select(e => e.ADPCMFile.StartOffset));
+			Assert.Equal(new[] { 22050, 44100 }, found.Select(e => e.ADPCMFile.SampleRate));
+			Assert.Equal(new[] { 1u, 2u }, found.Select(e => e.ADPCMFile.NbOfChannels));
+		}
 	}
 }
