@@ -201,7 +201,7 @@ namespace TestPlayer {
 					ADPCMFile.ChannelRight.InputFileReadOffset += 8;
 				}
 			}
-			while (ADPCMFile.ChannelLeft.OutputBufferWriteOffset < ADPCMFile.BufferLength / (2 * ADPCMFile.NbOfChannels));
+			while (ADPCMFile.ChannelLeft.OutputBufferWriteOffset < ADPCMFile.BufferLength / (2 * ADPCMFile.NbOfChannels) && ADPCMFile.ChannelLeft.InputFileReadOffset + ADPCMFile.StartOffset < ADPCMFile.FileLength);
 
 			// Return number bytes of Pulse Code Modulated
 			return (int)(ADPCMFile.ChannelLeft.OutputBufferWriteOffset * 2 * ADPCMFile.NbOfChannels);

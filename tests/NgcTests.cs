@@ -26,7 +26,7 @@ namespace TestPlayer.Tests
 			Assert.Equal(ADPCMFile.ADPCM_TYPE.NGC_DSP, dsp.ADPCMFile.ADPCMType);
 			Assert.Equal(32000, dsp.ADPCMFile.SampleRate);
 			short[] expected = Enumerable.Range(0, 21).SelectMany(frame => Samples(14, (short)(4096 * (frame % 7 + 1)), 8192)).ToArray();
-			Assert.Equal(expected, Player.Decode(dsp).Take(expected.Length));
+			Assert.Equal(expected, Player.Decode(dsp));
 		}
 
 		[Fact]
