@@ -185,8 +185,9 @@ namespace TestPlayer
 				case ADPCMFile.ADPCM_TYPE.ADX:
 				case ADPCMFile.ADPCM_TYPE.ADX_ENC:
 					ADXDecoder adx = new ADXDecoder();
+					bool encrypted = file.ADPCMType == ADPCMFile.ADPCM_TYPE.ADX_ENC;
 					if (adx.InitADX(ref file) != 0)
-						throw new NotSupportedException(file.ADPCMType == ADPCMFile.ADPCM_TYPE.ADX_ENC ? "This ADX stream is encrypted: it can't be played." : "This ADX stream can't be played.");
+						throw new NotSupportedException(encrypted ? "This ADX stream is encrypted: it can't be played." : "This ADX stream can't be played.");
 					// InitADX leaves the data offset relative to the stream; FillBufferADX seeks
 					// absolute, loops back to LoopStart + ChannelLeft.StartOffset, and stops at
 					// FileLength - ChannelLeft.StartOffset.

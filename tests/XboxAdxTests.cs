@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using Xunit;
 
@@ -67,6 +68,18 @@ namespace TestPlayer.Tests
 			short[] samples = Player.Decode(AdxEntry(Adx(1000 * 32, 0x40 + 3000 * 18)));
 
 			Assert.Equal((3000 + AdxFrames - 1000) * 32, samples.Length);
+		}
+
+		[Fact]
+		public void SaysThatAnEncryptedAdxCantBePlayed()
+		{
+			Data adx = Adx(0, 0);
+			adx.Bytes[0x12] = 4;
+			adx.Bytes[0x13] = 8;
+			Entry encrypted = AdxEntry(adx);
+
+			Assert.Equal(ADPCMFile.ADPCM_TYPE.ADX_ENC, encrypted.ADPCMFile.ADPCMType);
+			Assert.Contains("encrypted", Assert.Throws<NotSupportedException>(() => Player.Decode(encrypted)).Message);
 		}
 	}
 }
