@@ -43,7 +43,7 @@ namespace TestPlayer
 				file.FileLength = (uint)file.ChannelLeft.FileBinaryReader.BaseStream.Length;
 				// The right channel of an L/R pair lies in the file of the same name ending in R.
 				string name = Path.GetFileNameWithoutExtension(path);
-				string rightPath = Path.Combine(Path.GetDirectoryName(path), name.TrimEnd('L') + "R" + Path.GetExtension(path));
+				string rightPath = Path.Combine(Path.GetDirectoryName(path), name.Substring(0, Math.Max(name.Length - 1, 0)) + "R" + Path.GetExtension(path));
 				if (name.EndsWith("L") && File.Exists(rightPath))
 					file.ChannelRight.FileBinaryReader = new BinaryReader(File.OpenRead(rightPath));
 
