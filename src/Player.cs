@@ -26,6 +26,7 @@ namespace TestPlayer
 		public static void Open(string path, Ripper ripper, Action<Entry> found, Ripper.UpdateProgress progress)
 		{
 			string extension = Path.GetExtension(path).ToUpper();
+			Action<ADPCMFile> list = f => found(new Entry { ADPCMFile = Copy(f) });
 			if (extension == ".MPF")
 			{
 				EAXADecoder music = new EAXADecoder();
@@ -49,9 +50,9 @@ namespace TestPlayer
 
 				NGCDecoder ngc = new NGCDecoder();
 				if (extension != ".ADP" || Encoding.ASCII.GetString(file.ChannelLeft.FileBinaryReader.ReadBytes(4)) == "iadp")
-					ngc.InitDSP(ref file, f => found(new Entry { ADPCMFile = Copy(f) }));
+					ngc.InitDSP(ref file, list.Invoke);
 				else
-					ngc.InitADP(ref file, f => found(new Entry { ADPCMFile = Copy(f) }));
+					ngc.InitADP(ref file, list.Invoke);
 			}
 			else if (extension == ".XA")
 			{
@@ -70,7 +71,7 @@ namespace TestPlayer
 			}
 			else
 			{
-				ripper.RipFile(path, f => found(new Entry { ADPCMFile = Copy(f) }), progress);
+				ripper.RipFile(path, list.Invoke, progress);
 			}
 		}
 
