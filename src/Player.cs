@@ -138,7 +138,7 @@ namespace TestPlayer
 				case ADPCMFile.ADPCM_TYPE.STR2:
 					// No layout is known: the header size is taken from big-endian 0x04, and two
 					// channels from 0x800-byte blocks.
-					return VAG(file, Swap(Word(reader, start + 0x04)), 0x800);
+					return VAG(file, BigWord(reader, start + 0x04), 0x800);
 				case ADPCMFile.ADPCM_TYPE.MCSS:
 					return VAG(file, Word(reader, start + 0x08), Word(reader, start + 0x18));
 				case ADPCMFile.ADPCM_TYPE.SVAG:
@@ -301,8 +301,8 @@ namespace TestPlayer
 			{
 				if (block + 0x20 > reader.BaseStream.Length)
 					return 0;
-				uint size = Swap(Word(reader, block)) / f.NbOfChannels;
-				long next = start + Swap(Word(reader, block + 8));
+				uint size = BigWord(reader, block) / f.NbOfChannels;
+				long next = start + BigWord(reader, block + 8);
 				f.Interleave = size;
 				f.BufferLength = size / 8 * 14 * 2 * f.NbOfChannels;
 				f.ChannelLeft.InputFileReadOffset = (uint)block + 0x20;
@@ -316,15 +316,16 @@ namespace TestPlayer
 		/// <summary>
 		/// Reads each channel's 16 big-endian DSP coefficients from the stream's header.
 		/// </summary>
-		static void Coefficients(ADPCMFile file, long left, long right)
+		static void Coefficients(ADPCMFile file, uint left, uint right)
 		{
 			BinaryReader reader = file.ChannelLeft.FileBinaryReader;
-			for (int i = 0; i < 16; i++)
+			reader.BaseStream.Position = file.StartOffset;
+			byte[] header = reader.ReadBytes(0x80);
+			MemoryReader memory = new MemoryReader();
+			for (uint i = 0; i < 16; i++)
 			{
-				reader.BaseStream.Position = file.StartOffset + left + i * 2;
-				file.ChannelLeft.APDCM_Info[i] = (short)(reader.ReadByte() << 8 | reader.ReadByte());
-				reader.BaseStream.Position = file.StartOffset + right + i * 2;
-				file.ChannelRight.APDCM_Info[i] = (short)(reader.ReadByte() << 8 | reader.ReadByte());
+				file.ChannelLeft.APDCM_Info[i] = (short)memory.ReadIntLE(ref header, left + i * 2);
+				file.ChannelRight.APDCM_Info[i] = (short)memory.ReadIntLE(ref header, right + i * 2);
 			}
 		}
 
@@ -368,9 +369,11 @@ namespace TestPlayer
 			return reader.ReadUInt32();
 		}
 
-		static uint Swap(uint value)
+		static uint BigWord(BinaryReader reader, long position)
 		{
-			return value << 24 | (value & 0xFF00) << 8 | (value >> 8) & 0xFF00 | value >> 24;
+			reader.BaseStream.Position = position;
+			byte[] bytes = reader.ReadBytes(4);
+			return new MemoryReader().ReadLongLE(ref bytes, 0);
 		}
 
 		static string Tag(BinaryReader reader, long position)
