@@ -336,7 +336,7 @@ namespace TestPlayer
 		static long DataChunk(BinaryReader reader, long start, out uint size)
 		{
 			reader.BaseStream.Position = start + 12;
-			while (Encoding.ASCII.GetString(reader.ReadBytes(4)) != "data")
+			while (Tag(reader, reader.BaseStream.Position) != "data")
 			{
 				size = reader.ReadUInt32();
 				reader.BaseStream.Position += size + (size & 1);
