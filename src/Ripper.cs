@@ -350,12 +350,6 @@ namespace TestPlayer
                         i64TempLong = fileSourceBinary.BaseStream.Position;
                         adpcmfile = null;
 
-                        // A read that reaches the end of the file ends the scan before the chunk
-                        // is searched, so the final chunk is never searched.
-                        if (fileSourceBinary.BaseStream.Position == i64SourceLength)
-                        {
-                            break;
-                        }
                         // loop for searching compressed signed streams
                         // if one is found then it will get saved into a new file
                         for (dwTempDouble = 0; dwTempDouble < dwBytesRead - 128; dwTempDouble += 2)
@@ -373,11 +367,9 @@ namespace TestPlayer
 
                                 adpcmfile.SourcePath = sFullPath;
                                 adpcmfile.ADPCMType = ADPCMFile.ADPCM_TYPE.NPSF;
-                                // The stream position is the end of the chunk just read, so
-                                // position minus 0x8000 plus the match index is the file offset of
-                                // the header. This assumes a full 0x8000-byte read; a short final
-                                // read gives an offset that is too low.
-                                adpcmfile.StartOffset = fileSourceBinary.BaseStream.Position - dwLoopSize + dwTempDouble;
+                                // The end of the chunk just read, minus the bytes read, plus the
+                                // match index is the file offset of the header.
+                                adpcmfile.StartOffset = i64TempLong - dwBytesRead + dwTempDouble;
                                 fileSourceBinary.BaseStream.Position = adpcmfile.StartOffset + 4;
                                 adpcmfile.Interleave = fileSourceBinary.ReadUInt32() / 2;
                                 adpcmfile.TotalSamples = fileSourceBinary.ReadUInt32();
@@ -442,7 +434,7 @@ namespace TestPlayer
                                 adpcmfile = new ADPCMFile();
                                 adpcmfile.ADPCMType = ADPCMFile.ADPCM_TYPE.KECS;
                                 adpcmfile.SourcePath = sFullPath;
-                                adpcmfile.StartOffset = fileSourceBinary.BaseStream.Position - dwLoopSize + dwTempDouble;
+                                adpcmfile.StartOffset = i64TempLong - dwBytesRead + dwTempDouble;
                                 adpcmfile.FileLength = ReadLong(ref ripbuffer, dwTempDouble + 12) + ReadLong(ref ripbuffer, dwTempDouble + 8);
                                 adpcmfile.SampleRate = (int)ReadLong(ref ripbuffer, dwTempDouble + 24);
                                 adpcmfile.NbOfChannels = ReadLong(ref ripbuffer, dwTempDouble + 28);
@@ -458,7 +450,7 @@ namespace TestPlayer
 
                                 adpcmfile.SourcePath = sFullPath;
                                 adpcmfile.ADPCMType = ADPCMFile.ADPCM_TYPE.VPK;
-                                adpcmfile.StartOffset = fileSourceBinary.BaseStream.Position - dwLoopSize + dwTempDouble;
+                                adpcmfile.StartOffset = i64TempLong - dwBytesRead + dwTempDouble;
                                 fileSourceBinary.BaseStream.Position = adpcmfile.StartOffset + 4;
                                 adpcmfile.TotalSamples = fileSourceBinary.ReadUInt32();
                                 adpcmfile.ChannelLeft.InputFileReadOffset = fileSourceBinary.ReadUInt32();
@@ -508,7 +500,7 @@ namespace TestPlayer
 
                                     adpcmfile.SourcePath = sFullPath;
                                     adpcmfile.ADPCMType = ADPCMFile.ADPCM_TYPE.GCUB;
-                                    adpcmfile.StartOffset = fileSourceBinary.BaseStream.Position - dwLoopSize + dwTempDouble;
+                                    adpcmfile.StartOffset = i64TempLong - dwBytesRead + dwTempDouble;
                                     adpcmfile.NbOfChannels = ReadLongLE(ref ripbuffer, dwTempDouble + 4);
                                     adpcmfile.SampleRate = (int)ReadLongLE(ref ripbuffer, dwTempDouble + 8);
                                     adpcmfile.FileLength = ReadLongLE(ref ripbuffer, dwTempDouble + 12);
@@ -537,7 +529,7 @@ namespace TestPlayer
 
                                 adpcmfile.SourcePath = sFullPath;
                                 adpcmfile.ADPCMType = ADPCMFile.ADPCM_TYPE.SS2;
-                                adpcmfile.StartOffset = fileSourceBinary.BaseStream.Position - dwLoopSize + dwTempDouble;
+                                adpcmfile.StartOffset = i64TempLong - dwBytesRead + dwTempDouble;
                                 adpcmfile.SampleRate = (int)ReadLong(ref ripbuffer, dwTempDouble + 12);
 
                                 if ((adpcmfile.SampleRate >= 11025) && (adpcmfile.SampleRate <= 96000))
@@ -587,7 +579,7 @@ namespace TestPlayer
 
                                 adpcmfile.SourcePath = sFullPath;
                                 adpcmfile.ADPCMType = ADPCMFile.ADPCM_TYPE.MUSC;
-                                adpcmfile.StartOffset = fileSourceBinary.BaseStream.Position - dwLoopSize + dwTempDouble;
+                                adpcmfile.StartOffset = i64TempLong - dwBytesRead + dwTempDouble;
                                 adpcmfile.SampleRate = (int)ReadLong(ref ripbuffer, dwTempDouble + 6);
 
                                 if ((adpcmfile.SampleRate >= 11025) && (adpcmfile.SampleRate <= 96000))
@@ -617,7 +609,7 @@ namespace TestPlayer
                                 // This is the absolute offset of the SCHl header. The buffer is
                                 // then refilled from there, so indices in the inner search are
                                 // relative to the header.
-                                i64Header = fileSourceBinary.BaseStream.Position - dwLoopSize + dwTempDouble;
+                                i64Header = i64TempLong - dwBytesRead + dwTempDouble;
                                 fileSourceBinary.BaseStream.Position = i64Header;
 
                                 do
@@ -681,7 +673,7 @@ namespace TestPlayer
                                             adpcmfile.ChannelLeft.FileBinaryReader = fileSourceBinary;
                                             // This length runs from the SCHl header to the SCEl
                                             // tag, plus 8 bytes covering the tag itself.
-                                            adpcmfile.FileLength = (uint)(fileSourceBinary.BaseStream.Position - i64Header - dwLoopSize + dwTempInt + 8);
+                                            adpcmfile.FileLength = (uint)(fileSourceBinary.BaseStream.Position - i64Header - dwBytesRead + dwTempInt + 8);
                                             fileSourceBinary.BaseStream.Position = i64Header + 4;
 
                                             EAXDec.InitEAXA(ref adpcmfile);
@@ -739,7 +731,7 @@ namespace TestPlayer
                                     {
                                         adpcmfile = new ADPCMFile();
                                         adpcmfile.SourcePath = sFullPath;
-                                        adpcmfile.StartOffset = fileSourceBinary.BaseStream.Position - dwLoopSize + dwTempDouble;
+                                        adpcmfile.StartOffset = i64TempLong - dwBytesRead + dwTempDouble;
                                         adpcmfile.ADPCMType = ADPCMFile.ADPCM_TYPE.MONO_VAG;
                                         adpcmfile.NbOfChannels = 1;
                                         // FileLength is the data size plus the 32-byte header. The
@@ -786,7 +778,7 @@ namespace TestPlayer
                                     adpcmfile = new ADPCMFile();
 
                                     adpcmfile.SourcePath = sFullPath;
-                                    adpcmfile.StartOffset = fileSourceBinary.BaseStream.Position - dwLoopSize + dwTempDouble;
+                                    adpcmfile.StartOffset = i64TempLong - dwBytesRead + dwTempDouble;
                                     adpcmfile.ADPCMType = ADPCMFile.ADPCM_TYPE.STERO_VAG;
                                     adpcmfile.NbOfChannels = 2;
                                     adpcmfile.FileLength = ReadLongLE(ref ripbuffer, dwTempDouble + 12) + 32;
@@ -806,7 +798,7 @@ namespace TestPlayer
                                     adpcmfile = new ADPCMFile();
 
                                     adpcmfile.SourcePath = sFullPath;
-                                    adpcmfile.StartOffset = fileSourceBinary.BaseStream.Position - dwLoopSize + dwTempDouble;
+                                    adpcmfile.StartOffset = i64TempLong - dwBytesRead + dwTempDouble;
                                     adpcmfile.ADPCMType = ADPCMFile.ADPCM_TYPE.STERO_VAG;
                                     adpcmfile.NbOfChannels = 2;
                                     // For VAGm the value at offset 16 is a count of 32-byte units,
@@ -829,7 +821,7 @@ namespace TestPlayer
                                     adpcmfile = new ADPCMFile();
 
                                     adpcmfile.SourcePath = sFullPath;
-                                    adpcmfile.StartOffset = fileSourceBinary.BaseStream.Position - dwLoopSize + dwTempDouble;
+                                    adpcmfile.StartOffset = i64TempLong - dwBytesRead + dwTempDouble;
                                     adpcmfile.ADPCMType = ADPCMFile.ADPCM_TYPE.STERO_VAG;
                                     adpcmfile.NbOfChannels = 2;
                                     adpcmfile.FileLength = ReadLong(ref ripbuffer, dwTempDouble + 12) + 32;
@@ -855,7 +847,7 @@ namespace TestPlayer
                                 adpcmfile = new ADPCMFile();
 
                                 adpcmfile.SourcePath = sFullPath;
-                                adpcmfile.StartOffset = fileSourceBinary.BaseStream.Position - dwLoopSize + dwTempDouble;
+                                adpcmfile.StartOffset = i64TempLong - dwBytesRead + dwTempDouble;
                                 adpcmfile.ADPCMType = ADPCMFile.ADPCM_TYPE.STR2;
                                 adpcmfile.NbOfChannels = ReadLongLE(ref ripbuffer, dwTempDouble + 16);
                                 adpcmfile.FileLength = ReadLongLE(ref ripbuffer, dwTempDouble + 4) + ReadLongLE(ref ripbuffer, dwTempDouble + 8);
@@ -882,7 +874,7 @@ namespace TestPlayer
                                     adpcmfile = new ADPCMFile();
 
                                     adpcmfile.SourcePath = sFullPath;
-                                    adpcmfile.StartOffset = fileSourceBinary.BaseStream.Position - dwLoopSize + dwTempDouble;
+                                    adpcmfile.StartOffset = i64TempLong - dwBytesRead + dwTempDouble;
                                     adpcmfile.ADPCMType = ADPCMFile.ADPCM_TYPE.MCSS;
                                     adpcmfile.NbOfChannels = (uint)ReadInt(ref ripbuffer, dwTempDouble + 6);
                                     // The stream length is the end offset minus the data start
@@ -933,7 +925,7 @@ namespace TestPlayer
                                     adpcmfile = new ADPCMFile();
 
                                     adpcmfile.SourcePath = sFullPath;
-                                    adpcmfile.StartOffset = fileSourceBinary.BaseStream.Position - dwLoopSize + dwTempDouble;
+                                    adpcmfile.StartOffset = i64TempLong - dwBytesRead + dwTempDouble;
                                     adpcmfile.ADPCMType = ADPCMFile.ADPCM_TYPE.SVAG;
                                     adpcmfile.NbOfChannels = ReadLong(ref ripbuffer, dwTempDouble + 12);
                                     adpcmfile.FileLength = ReadLong(ref ripbuffer, dwTempDouble + 4) + 2048;
@@ -969,7 +961,7 @@ namespace TestPlayer
                                         adpcmfile = new ADPCMFile();
                                         adpcmfile.NbOfChannels = 2;
                                         adpcmfile.SourcePath = sFullPath;
-                                        adpcmfile.StartOffset = fileSourceBinary.BaseStream.Position - dwLoopSize + dwTempDouble;
+                                        adpcmfile.StartOffset = i64TempLong - dwBytesRead + dwTempDouble;
                                         adpcmfile.ADPCMType = ADPCMFile.ADPCM_TYPE.XBOX_FSB;
                                         adpcmfile.SampleRate = (int)ReadLong(ref ripbuffer, dwTempDouble + 76);
                                         adpcmfile.FileLength = ReadLong(ref ripbuffer, dwTempDouble + 12) + 88;
@@ -995,7 +987,7 @@ namespace TestPlayer
                                         adpcmfile = new ADPCMFile();
                                         adpcmfile.NbOfChannels = 2;
                                         adpcmfile.SourcePath = sFullPath;
-                                        adpcmfile.StartOffset = fileSourceBinary.BaseStream.Position - dwLoopSize + dwTempDouble;
+                                        adpcmfile.StartOffset = i64TempLong - dwBytesRead + dwTempDouble;
                                         adpcmfile.ADPCMType = ADPCMFile.ADPCM_TYPE.PS2_FSB;
                                         adpcmfile.SampleRate = (int)ReadLong(ref ripbuffer, dwTempDouble + 76);
                                         adpcmfile.FileLength = ReadLong(ref ripbuffer, dwTempDouble + 12) + 88;
@@ -1028,7 +1020,7 @@ namespace TestPlayer
                                     adpcmfile = new ADPCMFile();
                                     adpcmfile.NbOfChannels = ReadLongLE(ref ripbuffer, dwTempDouble + 12);
                                     adpcmfile.SourcePath = sFullPath;
-                                    adpcmfile.StartOffset = fileSourceBinary.BaseStream.Position - dwLoopSize + dwTempDouble;
+                                    adpcmfile.StartOffset = i64TempLong - dwBytesRead + dwTempDouble;
                                     adpcmfile.ADPCMType = ADPCMFile.ADPCM_TYPE.NGC_HALPST;
                                     adpcmfile.SampleRate = (int)ReadLongLE(ref ripbuffer, dwTempDouble + 8);
                                     adpcmfile.FileLength = ReadLongLE(ref ripbuffer, dwTempDouble + 24);
@@ -1049,7 +1041,7 @@ namespace TestPlayer
                                 adpcmfile = new ADPCMFile();
                                 adpcmfile.NbOfChannels = ReadLong(ref ripbuffer, dwTempDouble + 12);
                                 adpcmfile.SourcePath = sFullPath;
-                                adpcmfile.StartOffset = fileSourceBinary.BaseStream.Position - dwLoopSize + dwTempDouble;
+                                adpcmfile.StartOffset = i64TempLong - dwBytesRead + dwTempDouble;
                                 adpcmfile.ADPCMType = ADPCMFile.ADPCM_TYPE.RSTM;
                                 adpcmfile.SampleRate = (int)ReadLong(ref ripbuffer, dwTempDouble + 8);
                                 adpcmfile.FileLength = ReadLong(ref ripbuffer, dwTempDouble + 24) + 2048;
@@ -1070,7 +1062,7 @@ namespace TestPlayer
                                 adpcmfile = new ADPCMFile();
                                 adpcmfile.NbOfChannels = ReadLong(ref ripbuffer, dwTempDouble + 36);
                                 adpcmfile.SourcePath = sFullPath;
-                                adpcmfile.StartOffset = fileSourceBinary.BaseStream.Position - dwLoopSize + dwTempDouble;
+                                adpcmfile.StartOffset = i64TempLong - dwBytesRead + dwTempDouble;
                                 adpcmfile.ADPCMType = ADPCMFile.ADPCM_TYPE.ILD;
                                 adpcmfile.SampleRate = (int)ReadLong(ref ripbuffer, dwTempDouble + 40);
                                 adpcmfile.FileLength = ReadLong(ref ripbuffer, dwTempDouble + 28) + 2048;
@@ -1095,7 +1087,7 @@ namespace TestPlayer
                                     adpcmfile = new ADPCMFile();
                                     adpcmfile.NbOfChannels = ReadLong(ref ripbuffer, dwTempDouble + 8);
                                     adpcmfile.SourcePath = sFullPath;
-                                    adpcmfile.StartOffset = fileSourceBinary.BaseStream.Position - dwLoopSize + dwTempDouble;
+                                    adpcmfile.StartOffset = i64TempLong - dwBytesRead + dwTempDouble;
                                     adpcmfile.ADPCMType = ADPCMFile.ADPCM_TYPE.RSD6VAG;
                                     adpcmfile.SampleRate = (int)ReadLong(ref ripbuffer, dwTempDouble + 16);
                                     adpcmfile.Interleave = ReadLong(ref ripbuffer, dwTempDouble + 12);
@@ -1139,7 +1131,7 @@ namespace TestPlayer
                                     adpcmfile = new ADPCMFile();
                                     adpcmfile.NbOfChannels = (uint)ReadInt(ref ripbuffer, dwTempDouble + 22);
                                     adpcmfile.SourcePath = sFullPath;
-                                    adpcmfile.StartOffset = fileSourceBinary.BaseStream.Position - dwLoopSize + dwTempDouble;
+                                    adpcmfile.StartOffset = i64TempLong - dwBytesRead + dwTempDouble;
                                     adpcmfile.ADPCMType = ADPCMFile.ADPCM_TYPE.XBOXWAVE;
                                     adpcmfile.SampleRate = (int)ReadLong(ref ripbuffer, dwTempDouble + 24);
                                     adpcmfile.FileLength = ReadLong(ref ripbuffer, dwTempDouble + 4) + 4;
@@ -1154,7 +1146,7 @@ namespace TestPlayer
                                     adpcmfile = new ADPCMFile();
                                     adpcmfile.NbOfChannels = (uint)ReadInt(ref ripbuffer, dwTempDouble + 22);
                                     adpcmfile.SourcePath = sFullPath;
-                                    adpcmfile.StartOffset = fileSourceBinary.BaseStream.Position - dwLoopSize + dwTempDouble;
+                                    adpcmfile.StartOffset = i64TempLong - dwBytesRead + dwTempDouble;
                                     adpcmfile.ADPCMType = ADPCMFile.ADPCM_TYPE.RAWWAVE;
                                     adpcmfile.SampleRate = (int)ReadLong(ref ripbuffer, dwTempDouble + 24);
                                     adpcmfile.FileLength = ReadLong(ref ripbuffer, dwTempDouble + 4) + 4;
@@ -1169,7 +1161,7 @@ namespace TestPlayer
                                     adpcmfile = new ADPCMFile();
                                     adpcmfile.NbOfChannels = (uint)ReadInt(ref ripbuffer, dwTempDouble + 22);
                                     adpcmfile.SourcePath = sFullPath;
-                                    adpcmfile.StartOffset = fileSourceBinary.BaseStream.Position - dwLoopSize + dwTempDouble;
+                                    adpcmfile.StartOffset = i64TempLong - dwBytesRead + dwTempDouble;
                                     adpcmfile.ADPCMType = ADPCMFile.ADPCM_TYPE.PSPWAVE;
                                     adpcmfile.SampleRate = (int)ReadLong(ref ripbuffer, dwTempDouble + 24);
                                     adpcmfile.FileLength = ReadLong(ref ripbuffer, dwTempDouble + 4) + 4;
@@ -1185,7 +1177,7 @@ namespace TestPlayer
                                     adpcmfile = new ADPCMFile();
                                     adpcmfile.NbOfChannels = (uint)ReadInt(ref ripbuffer, dwTempDouble + 22);
                                     adpcmfile.SourcePath = sFullPath;
-                                    adpcmfile.StartOffset = fileSourceBinary.BaseStream.Position - dwLoopSize + dwTempDouble;
+                                    adpcmfile.StartOffset = i64TempLong - dwBytesRead + dwTempDouble;
                                     adpcmfile.ADPCMType = ADPCMFile.ADPCM_TYPE.PS2WAVE;
                                     adpcmfile.SampleRate = (int)ReadLong(ref ripbuffer, dwTempDouble + 24);
                                     adpcmfile.FileLength = ReadLong(ref ripbuffer, dwTempDouble + 4) + 4;
@@ -1209,7 +1201,7 @@ namespace TestPlayer
                                 bolAudio = false;
                                 // The absolute offset of the 0x80 0x00 marker. Bytes 2 and 3
                                 // (big-endian) give the offset from this marker to the data.
-                                i64TestPointer = fileSourceBinary.BaseStream.Position + dwTempDouble - dwLoopSize;
+                                i64TestPointer = i64TempLong + dwTempDouble - dwBytesRead;
                                 i64TestPointerLinkFlag = ReadIntLE(ref ripbuffer, dwTempDouble + 2);
                                 if ((ripbuffer[dwTempDouble + 16] == 0x01) &&
                                     (ripbuffer[dwTempDouble + 17] == 0xF4) &&
@@ -1288,7 +1280,7 @@ namespace TestPlayer
                                 {
                                     adpcmfile = new ADPCMFile();
                                     adpcmfile.SourcePath = sFullPath;
-                                    adpcmfile.StartOffset = fileSourceBinary.BaseStream.Position - dwLoopSize + dwTempDouble;
+                                    adpcmfile.StartOffset = i64TempLong - dwBytesRead + dwTempDouble;
                                     adpcmfile.ADPCMType = ADPCMFile.ADPCM_TYPE.PS2_WITHHEADER;
                                     adpcmfile.NbOfChannels = 2;
                                     // The value at offset 12 counts 0x800-byte sectors.
@@ -1342,7 +1334,7 @@ namespace TestPlayer
                                         bChannelsNo = 1;
                                     }
 
-                                    i64ChannelStart = fileSourceBinary.BaseStream.Position - dwLoopSize + dwTestPointerDouble;
+                                    i64ChannelStart = fileSourceBinary.BaseStream.Position - dwBytesRead + dwTestPointerDouble;
                                     dwTempDouble = 0;
 
                                     for (; ; )
@@ -1466,7 +1458,7 @@ namespace TestPlayer
 
                                             fileSourceBinary.BaseStream.Position -= 3 * 16;
                                             dwTestPointerDouble = 0;
-                                            fileSourceBinary.Read(ripbuffer, 0, 0x8000);
+                                            dwBytesRead = fileSourceBinary.Read(ripbuffer, 0, 0x8000);
                                         }
 
                                         dwTempDouble += 16;
@@ -1474,7 +1466,7 @@ namespace TestPlayer
 
                                     // This is the length of the valid run in bytes, from its first
                                     // frame to where the walk stopped.
-                                    dwTempDouble = (uint)(fileSourceBinary.BaseStream.Position - dwLoopSize + dwTestPointerDouble - i64ChannelStart);
+                                    dwTempDouble = (uint)(fileSourceBinary.BaseStream.Position - dwBytesRead + dwTestPointerDouble - i64ChannelStart);
 
                                     // Runs longer than 0x6000 bytes are reported. Shorter runs
                                     // that end at an EOF step back one frame and are scanned
@@ -1555,6 +1547,12 @@ namespace TestPlayer
                                     }
                                 }
                             }
+                        }
+                        // A chunk that reaches the end of the file ends the scan once it has been
+                        // searched and nothing was found in it.
+                        if ((adpcmfile == null) && (i64TempLong == i64SourceLength))
+                        {
+                            break;
                         }
                         // The next read starts 128 bytes early so that a header crossing the chunk
                         // boundary is seen whole. When a stream was found, the branch has already

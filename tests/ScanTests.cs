@@ -49,5 +49,17 @@ namespace TestPlayer.Tests
 			Assert.Equal(new[] { 22050, 44100 }, found.Select(e => e.ADPCMFile.SampleRate));
 			Assert.Equal(new[] { 1u, 2u }, found.Select(e => e.ADPCMFile.NbOfChannels));
 		}
+
+		[Fact]
+		public void SearchesTheLastChunkOfAFile()
+		{
+			Data small = VagHeader(new Data(), 0x200, 22050, "small").Repeat(0x20, d => d.Vag(0x11));
+			Entry vag = Assert.Single(VagTests.Open(small.Save("small.vag")));
+			Assert.Equal(0, vag.ADPCMFile.StartOffset);
+			Assert.Equal(Enumerable.Repeat((short)4096, 0x20 * 28), Player.Decode(vag));
+
+			Data tail = VagHeader(new Data().To(0x9000), 0x200, 22050, "tail").Repeat(0x20, d => d.Vag(0x11));
+			Assert.Equal(0x9000, Assert.Single(Rip(tail.Save("tail.bin"))).StartOffset);
+		}
 	}
 }
