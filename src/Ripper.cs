@@ -95,11 +95,12 @@ namespace TestPlayer
                         adpcmfile.NbOfChannels = 2;
                         adpcmfile.FileName = Path.GetFileName(sFullPath);
 
-                        // The companion header is looked up by the bare file name, upper-cased, in
-                        // the current working directory, not the source file's folder.
-                        if (File.Exists(Path.GetFileNameWithoutExtension(sFullPath).ToUpper() + ".MIH"))
+                        // The companion header is looked up by the file name, upper-cased, in the
+                        // source file's folder.
+                        string sMihPath = Path.Combine(Path.GetDirectoryName(sFullPath), Path.GetFileNameWithoutExtension(sFullPath).ToUpper() + ".MIH");
+                        if (File.Exists(sMihPath))
                         {
-                            Stream sMiB = new FileStream(Path.GetFileNameWithoutExtension(sFullPath).ToUpper() + ".MIH", FileMode.Open, FileAccess.Read);
+                            Stream sMiB = new FileStream(sMihPath, FileMode.Open, FileAccess.Read);
                             BinaryReader fMiB = new BinaryReader(sMiB);
 
                             adpcmfile.ADPCMType = ADPCMFile.ADPCM_TYPE.MIB;
@@ -113,8 +114,8 @@ namespace TestPlayer
                             else adpcmfile.CanLoop = true;
 
                             adpcmfile.ChannelLeft.InputBufferReadOffset = 0;
-                            // TotalSamples is the number of 16-byte frames per channel times 28.
-                            adpcmfile.TotalSamples = (uint)(i64SourceLength / (long)(16 * adpcmfile.NbOfChannels) * 28);
+                            // TotalSamples is the number of 16-byte frames of all channels times 28.
+                            adpcmfile.TotalSamples = (uint)(i64SourceLength / 16 * 28);
 
                             fMiB.Close();
                             fMiB = null;
@@ -299,7 +300,7 @@ namespace TestPlayer
                         adpcmfile = new ADPCMFile();
                         dwCompress = fileSourceBinary.ReadUInt32();
 
-                        if (dwCompress == 0x58415752)
+                        if (dwCompress == 0x58574152)
                         {
                             fileSourceBinary.ReadUInt32();
 
@@ -1101,7 +1102,7 @@ namespace TestPlayer
                                     {
                                         adpcmfile.FileLength += 16;
                                         fileSourceBinary.BaseStream.Position += 12;
-                                    } while ((fileSourceBinary.ReadUInt32() != 0) && (fileSourceBinary.BaseStream.Position < fileSourceBinary.BaseStream.Length));
+                                    } while ((fileSourceBinary.BaseStream.Position < fileSourceBinary.BaseStream.Length) && (fileSourceBinary.ReadUInt32() != 0));
 
                                     adpcmfile.FileLength += 2048;
                                     adpcmfile.TotalSamples = adpcmfile.FileLength * (14 * adpcmfile.NbOfChannels) / 16;

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -60,6 +61,40 @@ namespace TestPlayer.Tests
 
 			Data tail = VagHeader(new Data().To(0x9000), 0x200, 22050, "tail").Repeat(0x20, d => d.Vag(0x11));
 			Assert.Equal(0x9000, Assert.Single(Rip(tail.Save("tail.bin"))).StartOffset);
+		}
+
+		static short[] Stereo(int count, short left, short right) =>
+			Enumerable.Range(0, count).SelectMany(i => new[] { left, right }).ToArray();
+
+		[Fact]
+		public void ReadsTheMihBesideItsMib()
+		{
+			string path = new Data().Repeat(8, d => d.Vag(0x11).Vag(0x22)).Save("TONE.MIB");
+			File.WriteAllBytes(Path.ChangeExtension(path, ".MIH"), new Data().Zeros(8).LE(2).LE(48000).LE(0x10).LE(0).Bytes.ToArray());
+			Entry mib = Assert.Single(VagTests.Open(path));
+
+			Assert.Equal(48000, mib.ADPCMFile.SampleRate);
+			Assert.Equal(Stereo(8 * 28, 4096, 8192), Player.Decode(mib));
+		}
+
+		[Fact]
+		public void ListsARawxFile()
+		{
+			Data data = new Data().Text("RAWX").LE(0x10).LE(32000).To(0x10).Repeat(4, d => d.LE16(1000).LE16(-2000));
+			Entry rawx = Assert.Single(VagTests.Open(data.Save("tone.RWX")));
+
+			Assert.Equal(32000, rawx.ADPCMFile.SampleRate);
+			Assert.Equal(Stereo(4, 1000, -2000), Player.Decode(rawx));
+		}
+
+		[Fact]
+		public void ListsAnRsd6StreamThatRunsToTheEndOfTheFile()
+		{
+			Data data = new Data().Text("RSD6VAG ").LE(2).LE(16).LE(44100).To(0x800).Repeat(16, d => d.Vag(0x11).Vag(0x22));
+			Entry rsd = Assert.Single(VagTests.Open(data.Save("tone.rsd")));
+
+			Assert.Equal(ADPCMFile.ADPCM_TYPE.RSD6VAG, rsd.ADPCMFile.ADPCMType);
+			Assert.Equal(Stereo(16 * 28, 4096, 8192), Player.Decode(rsd));
 		}
 	}
 }
