@@ -430,7 +430,8 @@ namespace TestPlayer {
 				}
 				else
 				{
-					ADPCMFile.NbOfChannels = mem.ReadLongLE(ref buffer, 0x18);
+					// One channel, two when the right one is the R file of an L/R pair.
+					ADPCMFile.NbOfChannels = ADPCMFile.ChannelLeft.FileBinaryReader != ADPCMFile.ChannelRight.FileBinaryReader ? 2u : 1u;
 					ADPCMFile.TotalSamples = (uint)(((ADPCMFile.ChannelLeft.FileBinaryReader.BaseStream.Length - 0x60) / 8) * 14);
 					ADPCMFile.SampleRate = (int)mem.ReadLongLE(ref buffer, 0x8);
 					ADPCMFile.CanLoop = mem.ReadIntLE(ref buffer, 0xC) != 0 ? true : false;

@@ -10,16 +10,19 @@ namespace TestPlayer.Tests
 		/// is nibble × 4096.</summary>
 		static Data Dsp(Data data, int frames, byte nibbles) => data.Repeat(frames, d => d.Add(0x0C).Add(Data.Fill(7, nibbles)));
 
+		/// <summary>21 frames after a 0x60-byte header whose nibbles change from one frame to the
+		/// next, as real data does: frame i is 0x11 × (i % 7 + 1).</summary>
+		static Data Varying(Data data) => data.Repeat(21, d => Dsp(d, 1, (byte)(0x11 * ((d.Bytes.Count - 0x60) / 8 % 7 + 1))));
+
 		static short[] Samples(int count, params short[] channels) =>
 			Enumerable.Range(0, count).SelectMany(i => channels).ToArray();
 
 		[Fact]
 		public void PlaysBothFilesOfAnLRPairOfDspFiles()
 		{
-			// Standard 0x60-byte headers; the left file's word at 0x18 gives two channels. Its
-			// frames change from one to the next, as real data does.
+			// Standard 0x60-byte headers; the R file beside the L file gives the second channel.
 			Data left = new Data().BE(21 * 14).BE(21 * 16).BE(32000).To(0x18).BE(2).To(0x60);
-			string path = left.Repeat(21, d => Dsp(d, 1, (byte)(0x11 * ((d.Bytes.Count - 0x60) / 8 % 7 + 1)))).Save("toneL.dsp");
+			string path = Varying(left).Save("toneL.dsp");
 			File.WriteAllBytes(Path.Combine(Path.GetDirectoryName(path), "toneR.dsp"), Dsp(new Data().BE(21 * 14).BE(21 * 16).BE(32000).To(0x60), 21, 0x22).Bytes.ToArray());
 
 			Entry dsp = Assert.Single(VagTests.Open(path));
@@ -27,6 +30,17 @@ namespace TestPlayer.Tests
 			Assert.Equal(32000, dsp.ADPCMFile.SampleRate);
 			short[] expected = Enumerable.Range(0, 21).SelectMany(frame => Samples(14, (short)(4096 * (frame % 7 + 1)), 8192)).ToArray();
 			Assert.Equal(expected, Player.Decode(dsp));
+		}
+
+		[Fact]
+		public void PlaysAStandardMonoDspAsOneChannel()
+		{
+			// The word at 0x18 is the initial nibble address, not a channel count.
+			Data data = new Data().BE(21 * 14).BE(21 * 16).BE(32000).To(0x18).BE(2).To(0x60);
+			Entry dsp = Assert.Single(VagTests.Open(Varying(data).Save("mono.dsp")));
+
+			Assert.Equal(1u, dsp.ADPCMFile.NbOfChannels);
+			Assert.Equal(Enumerable.Range(0, 21).SelectMany(frame => Samples(14, (short)(4096 * (frame % 7 + 1)))), Player.Decode(dsp));
 		}
 
 		[Fact]
