@@ -466,8 +466,8 @@ namespace TestPlayer
 					if (bytesread>0)
 					{				
 						Parse_XA_Audio_Sector (_AdpcmFile, ref buffer, m_CurrentChannel);
-						// Skips the next eight 2304-byte sectors, so one in every nine is decoded.
-						_AdpcmFile.ChannelLeft.FileBinaryReader.BaseStream.Position = 8*2304 + _AdpcmFile.ChannelLeft.FileBinaryReader.BaseStream.Position;
+						// Skips the next seven 2304-byte sectors, so one in every eight is decoded.
+						_AdpcmFile.ChannelLeft.FileBinaryReader.BaseStream.Position = 7*2304 + _AdpcmFile.ChannelLeft.FileBinaryReader.BaseStream.Position;
 					}
 				}
 				if (bytesread ==0)

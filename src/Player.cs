@@ -54,7 +54,7 @@ namespace TestPlayer
 				else
 					ngc.InitADP(ref file, list.Invoke);
 			}
-			else if (extension == ".XA")
+			else if (extension == ".XA" && !CdxaImage(path))
 			{
 				ADPCMFile file = new ADPCMFile();
 				file.ADPCMType = ADPCMFile.ADPCM_TYPE.CDXA;
@@ -62,11 +62,11 @@ namespace TestPlayer
 				file.SourcePath = path;
 				file.FileName = Path.GetFileName(path);
 				file.FileLength = (uint)new FileInfo(path).Length;
-				// FillXABuffer reads raw XA as 4-bit stereo at 37800 Hz, one 2304-byte sector in nine.
+				// FillXABuffer reads raw XA as 4-bit stereo at 37800 Hz, one 2304-byte sector in eight.
 				file.NbOfChannels = 2;
 				file.SampleRate = 37800;
 				file.XABits = 4;
-				file.TotalSamples = (file.FileLength / 2304 + 8) / 9 * 4032;
+				file.TotalSamples = (file.FileLength / 2304 + 7) / 8 * 4032;
 				found(new Entry { ADPCMFile = file });
 			}
 			else
@@ -361,6 +361,16 @@ namespace TestPlayer
 				first = frame;
 			}
 			throw new InvalidDataException("The interleave of this VAGx stream can't be found.");
+		}
+
+		/// <summary>
+		/// Whether a file begins with the RIFF/CDXA header of a raw-sector image, which the
+		/// Ripper reads sector by sector.
+		/// </summary>
+		static bool CdxaImage(string path)
+		{
+			using (BinaryReader reader = new BinaryReader(File.OpenRead(path)))
+				return Tag(reader, 0) == "RIFF" && Tag(reader, 8) == "CDXA";
 		}
 
 		static uint Word(BinaryReader reader, long position)

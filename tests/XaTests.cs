@@ -20,7 +20,7 @@ namespace TestPlayer.Tests
 		static Data Image() => new Data().Text("RIFF").LE(0).Text("CDXA").To(60);
 
 		// Channel 0: mono, 37800 Hz; channel 1: stereo, 18900 Hz. Two audio sectors each, then
-		// each channel's last sector (submode 0xE4).
+		// each channel's last sector (submode 0xE4). Saved under the .XA name, as copied from a CD.
 		static string TwoChannels()
 		{
 			Data image = Image();
@@ -29,7 +29,7 @@ namespace TestPlayer.Tests
 				Sector(image, 0, i < 2 ? (byte)0x64 : (byte)0xE4, 0x00, 0x11);
 				Sector(image, 1, i < 2 ? (byte)0x64 : (byte)0xE4, 0x05, 0x43);
 			}
-			return image.Save("two.xa.bin");
+			return image.Save("two.xa");
 		}
 
 		static List<ADPCMFile> Rip(string path, bool emptyBuffer = false) =>
@@ -54,10 +54,10 @@ namespace TestPlayer.Tests
 			Assert.Equal(Enumerable.Repeat((short)4096, 2 * 18 * 8 * 28), Player.Decode(found[0]));
 			Assert.Equal(Enumerable.Range(0, 2 * 18 * 4 * 28).SelectMany(i => new short[] { 12288, 16384 }), Player.Decode(found[1]));
 
-			// Raw XA: 4-bit stereo, one 2304-byte sector in nine.
+			// Raw XA: 4-bit stereo, one 2304-byte sector in eight.
 			Data raw = new Data();
 			for (int sector = 0; sector < 10; sector++)
-				raw.Repeat(18, d => d.Zeros(16).Add(Data.Fill(112, sector % 9 == 0 ? (byte)0x21 : (byte)0x77)));
+				raw.Repeat(18, d => d.Zeros(16).Add(Data.Fill(112, sector % 8 == 0 ? (byte)0x21 : (byte)0x77)));
 			Entry xa = Assert.Single(VagTests.Open(raw.Save("raw.XA")));
 			Assert.Equal(Enumerable.Range(0, 2 * 18 * 4 * 28).SelectMany(i => new short[] { 4096, 8192 }), Player.Decode(xa));
 		}
