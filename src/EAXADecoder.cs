@@ -47,6 +47,14 @@ namespace TestPlayer
 			}
 		}
 
+		public int SongCount
+		{
+			get
+			{
+				return Songs == null ? 0 : Songs.Length;
+			}
+		}
+
 		public bool MPF
 		{
 			get

@@ -199,7 +199,9 @@ namespace TestPlayer
 				case ADPCMFile.ADPCM_TYPE.EAXA:
 					EAXADecoder eaxa = entry.Music ?? new EAXADecoder();
 					eaxa.SongID = entry.Song;
-					eaxa.ResetSongCounter(entry.Song);
+					// Playback runs on through the songs after this one: each starts from its beginning.
+					for (int song = 0; song < eaxa.SongCount; song++)
+						eaxa.ResetSongCounter(song);
 					eaxa.InitEAXA(ref file);
 					// InitEAXA leaves the first block's offset relative to the stream.
 					file.ChannelLeft.InputFileReadOffset += (uint)start;
