@@ -14,7 +14,7 @@ namespace TestPlayer.Tests
 		/// next, as real data does: frame i is 0x11 × (i % 7 + 1).</summary>
 		static Data Varying(Data data) => data.Repeat(21, d => Dsp(d, 1, (byte)(0x11 * ((d.Bytes.Count - 0x60) / 8 % 7 + 1))));
 
-		static short[] Samples(int count, params short[] channels) =>
+		internal static short[] Samples(int count, params short[] channels) =>
 			Enumerable.Range(0, count).SelectMany(i => channels).ToArray();
 
 		[Fact]

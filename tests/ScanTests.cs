@@ -63,9 +63,6 @@ namespace TestPlayer.Tests
 			Assert.Equal(0x9000, Assert.Single(Rip(tail.Save("tail.bin"))).StartOffset);
 		}
 
-		static short[] Stereo(int count, short left, short right) =>
-			Enumerable.Range(0, count).SelectMany(i => new[] { left, right }).ToArray();
-
 		[Fact]
 		public void ReadsTheMihBesideItsMib()
 		{
@@ -74,7 +71,7 @@ namespace TestPlayer.Tests
 			Entry mib = Assert.Single(VagTests.Open(path));
 
 			Assert.Equal(48000, mib.ADPCMFile.SampleRate);
-			Assert.Equal(Stereo(8 * 28, 4096, 8192), Player.Decode(mib));
+			Assert.Equal(NgcTests.Samples(8 * 28, 4096, 8192), Player.Decode(mib));
 		}
 
 		[Fact]
@@ -84,7 +81,7 @@ namespace TestPlayer.Tests
 			Entry rawx = Assert.Single(VagTests.Open(data.Save("tone.RWX")));
 
 			Assert.Equal(32000, rawx.ADPCMFile.SampleRate);
-			Assert.Equal(Stereo(4, 1000, -2000), Player.Decode(rawx));
+			Assert.Equal(NgcTests.Samples(4, 1000, -2000), Player.Decode(rawx));
 		}
 
 		[Fact]
@@ -94,7 +91,7 @@ namespace TestPlayer.Tests
 			Entry rsd = Assert.Single(VagTests.Open(data.Save("tone.rsd")));
 
 			Assert.Equal(ADPCMFile.ADPCM_TYPE.RSD6VAG, rsd.ADPCMFile.ADPCMType);
-			Assert.Equal(Stereo(16 * 28, 4096, 8192), Player.Decode(rsd));
+			Assert.Equal(NgcTests.Samples(16 * 28, 4096, 8192), Player.Decode(rsd));
 		}
 	}
 }
