@@ -1105,7 +1105,7 @@ namespace TestPlayer
                                     } while ((fileSourceBinary.BaseStream.Position < fileSourceBinary.BaseStream.Length) && (fileSourceBinary.ReadUInt32() != 0));
 
                                     adpcmfile.FileLength += 2048;
-                                    adpcmfile.TotalSamples = adpcmfile.FileLength * (14 * adpcmfile.NbOfChannels) / 16;
+                                    adpcmfile.TotalSamples = (adpcmfile.FileLength - 2048) * 28 / 16;
 
                                     filefound(adpcmfile);
                                     fileSourceBinary.BaseStream.Position = adpcmfile.StartOffset + adpcmfile.FileLength + 128;

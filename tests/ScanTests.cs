@@ -85,13 +85,16 @@ namespace TestPlayer.Tests
 		}
 
 		[Fact]
-		public void ListsAnRsd6StreamThatRunsToTheEndOfTheFile()
+		public void ListsAMonoRsd6StreamAndAStereoOneThatRunsToTheEndOfTheFile()
 		{
-			Data data = new Data().Text("RSD6VAG ").LE(2).LE(16).LE(44100).To(0x800).Repeat(16, d => d.Vag(0x11).Vag(0x22));
-			Entry rsd = Assert.Single(VagTests.Open(data.Save("tone.rsd")));
+			// The mono stream ends with an end frame (flag 7), then zeros; 28 samples a frame.
+			Data data = new Data().Text("RSD6VAG ").LE(1).LE(16).LE(32000).To(0x800).Repeat(16, d => d.Vag(0x11)).Vag(0, 7);
+			data.To(0x1000).Text("RSD6VAG ").LE(2).LE(16).LE(44100).To(0x1800).Repeat(16, d => d.Vag(0x11).Vag(0x22));
+			List<Entry> rsd = VagTests.Open(data.Save("tone.rsd"));
 
-			Assert.Equal(ADPCMFile.ADPCM_TYPE.RSD6VAG, rsd.ADPCMFile.ADPCMType);
-			Assert.Equal(NgcTests.Samples(16 * 28, 4096, 8192), Player.Decode(rsd));
+			Assert.All(rsd, entry => Assert.Equal(ADPCMFile.ADPCM_TYPE.RSD6VAG, entry.ADPCMFile.ADPCMType));
+			Assert.Equal(NgcTests.Samples(16 * 28, 4096), Player.Decode(rsd[0]));
+			Assert.Equal(NgcTests.Samples(16 * 28, 4096, 8192), Player.Decode(rsd[1]));
 		}
 	}
 }
