@@ -514,7 +514,7 @@ namespace TestPlayer
 					}
 				}
 			} while (ADPCMFile.ChannelLeft.OutputBufferWriteOffset < (ADPCMFile.BufferLength / 2 / ADPCMFile.NbOfChannels));
-			ADPCMFile.ChannelLeft.InputBufferReadOffset = (uint)ADPCMFile.ChannelLeft.FileBinaryReader.BaseStream.Position;
+			ADPCMFile.ChannelLeft.InputFileReadOffset = (uint)ADPCMFile.ChannelLeft.FileBinaryReader.BaseStream.Position;
 
 			BytesPlayed = (int)ADPCMFile.ChannelLeft.OutputBufferWriteOffset * 2 * (int)ADPCMFile.NbOfChannels;
 			return BytesPlayed;

@@ -1,5 +1,7 @@
+using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace TestPlayer.Tests
@@ -9,10 +11,10 @@ namespace TestPlayer.Tests
 		/// <summary>An EA-XA stream (header format 0, little-endian sizes): a SCHl header, SCCl,
 		/// two SCDl blocks of four frames a channel, and SCEl. Each frame uses filter 0 and shift 0,
 		/// so its 28 samples are nibble × 4096, high nibble first.</summary>
-		internal static Data Stream(Data data, byte[] nibbles, uint scdlSize = 0)
+		internal static Data Stream(Data data, byte[] nibbles, uint scdlSize = 0, string header = "PT\0\0", uint frames = 4)
 		{
-			uint channels = (uint)nibbles.Length, frames = 4;
-			data.Text("SCHl").LE(28).Text("PT").Zeros(2).Add(0x82, 1, (byte)channels, 0x84, 2, 0x56, 0x22, 0x85, 4).BE(2 * 28 * frames).Add(0xFF).Zeros(2);
+			uint channels = (uint)nibbles.Length;
+			data.Text("SCHl").LE(28).Text(header).Add(0x82, 1, (byte)channels, 0x84, 2, 0x56, 0x22, 0x85, 4).BE(2 * 28 * frames).Add(0xFF).Zeros(2);
 			data.Text("SCCl").LE(12).LE(2);
 			for (int block = 0; block < 2; block++)
 			{
@@ -38,6 +40,18 @@ namespace TestPlayer.Tests
 			Assert.Equal(new[] { 1u, 2u }, streams.Select(s => s.ADPCMFile.NbOfChannels));
 			Assert.Equal(Samples(4096, 2 * 4 * 28), Player.Decode(streams[0]));
 			Assert.Equal(Enumerable.Range(0, 2 * 4 * 28).SelectMany(i => new short[] { 8192, 12288 }), Player.Decode(streams[1]));
+		}
+
+		[Fact]
+		public void PlaysOnFromWhereAFullBufferStopped()
+		{
+			// A GSTR header gives no format, so the blocks' sample counts are read as 0 and each fill
+			// runs until the buffer is full: 600 frames a block fill it in the second block.
+			Entry stream = Assert.Single(VagTests.Open(Stream(new Data(), new byte[] { 0x11 }, header: "GSTR", frames: 600).To(0x10000).Save("gstr.bin")));
+			Task<short[]> decode = Task.Run(() => Player.Decode(stream));
+
+			Assert.True(decode.Wait(TimeSpan.FromSeconds(10)), "The stream played its first blocks again and again.");
+			Assert.Equal(Samples(4096, 2 * 600 * 28), decode.Result);
 		}
 
 		[Fact]
