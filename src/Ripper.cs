@@ -148,7 +148,7 @@ namespace TestPlayer
 
                                 adpcmfile.Interleave += 16;
                             }
-                            while ((fileSourceBinary.BaseStream.Position <= i64SourceLength) && ((dwXorDoubleResult != dwFirstValue) || (dwZeroValue != 0)));
+                            while ((fileSourceBinary.BaseStream.Position < i64SourceLength) && ((dwXorDoubleResult != dwFirstValue) || (dwZeroValue != 0)));
 
                             // The interleave is kept only between 33 and 131072 bytes, and only
                             // when it is no larger than the file minus 32 bytes.

@@ -75,6 +75,14 @@ namespace TestPlayer.Tests
 		}
 
 		[Fact]
+		public void ListsAMibWithoutMihWhoseFramesNeverRepeatTheFirst()
+		{
+			// The first word comes back in every other frame, but never with zeros after it.
+			ADPCMFile mib = Assert.Single(Rip(new Data().Repeat(8, d => d.Vag(0x11).Vag(0x22)).Save("NOHDR.MIB")));
+			Assert.Equal(16u * 28, mib.TotalSamples);
+		}
+
+		[Fact]
 		public void ListsARawxFile()
 		{
 			Data data = new Data().Text("RAWX").LE(0x10).LE(32000).To(0x10).Repeat(4, d => d.LE16(1000).LE16(-2000));
