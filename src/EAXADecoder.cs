@@ -843,7 +843,7 @@ namespace TestPlayer
 						{
 
 
-							if (MapDef[myloop].MapRecords.Length == 0)
+							if (MapDef[myloop].MapNumberOfRecords == 0)
 							{
 								do
 								{

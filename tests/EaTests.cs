@@ -57,23 +57,29 @@ namespace TestPlayer.Tests
 		[Fact]
 		public void PlaysTheSectionsOfAnMpfSongInOrderEachTime()
 		{
-			Data mpf = new Data().Text("xDFP").Add(5).To(18).LE16(7).LE(64).To(52).LE(220).To(64).LE16(20).LE16(25).LE16(30).LE16(35).LE16(40).LE16(45).LE16(50)
+			Data mpf = new Data().Text("xDFP").Add(5).To(18).LE16(10).LE(280).To(52).LE(300)
 				// Map records: the song's start (sound index 0), sections 1 and 2 (ASF 0 and 1), the end;
-				// then a second song that plays section 1.
+				// then a second song that plays section 1 and a third that plays section 2. The ends
+				// have no records.
 				.To(80).LE16(0).To(91).Add(1).To(94).LE16(1)
 				.To(100).LE16(1).To(111).Add(1).To(114).LE16(2)
 				.To(120).LE16(2).To(131).Add(1).To(134).LE16(3)
 				.To(140).LE16(0xFFFF)
 				.To(160).LE16(0).To(171).Add(1).To(174).LE16(5)
 				.To(180).LE16(1).To(191).Add(1).To(194).LE16(6)
-				.To(200).LE16(0xFFFF).To(220).LE(0).LE(0).LE(0x100 / 128).LE(0);
+				.To(200).LE16(0xFFFF)
+				.To(220).LE16(0).To(231).Add(1).To(234).LE16(8)
+				.To(240).LE16(2).To(251).Add(1).To(254).LE16(9)
+				.To(260).LE16(0xFFFF)
+				.To(280).LE16(20).LE16(25).LE16(30).LE16(35).LE16(40).LE16(45).LE16(50).LE16(55).LE16(60).LE16(65)
+				.To(300).LE(0).LE(0).LE(0x100 / 128).LE(0);
 			string path = mpf.Save("song.MPF");
 			File.WriteAllBytes(Path.ChangeExtension(path, ".MUS"), Stream(Stream(new Data(), new byte[] { 0x11 }).To(0x100), new byte[] { 0x22 }).Bytes.ToArray());
 
 			Entry song = Assert.Single(VagTests.Open(path));
 			Assert.Equal(ADPCMFile.ADPCM_TYPE.EAXA, song.ADPCMFile.ADPCMType);
 			Assert.Equal("song", song.ADPCMFile.FileName);
-			short[] expected = Samples(4096, 2 * 4 * 28).Concat(Samples(8192, 2 * 4 * 28)).Concat(Samples(4096, 2 * 4 * 28)).ToArray();
+			short[] expected = Samples(4096, 2 * 4 * 28).Concat(Samples(8192, 2 * 4 * 28)).Concat(Samples(4096, 2 * 4 * 28)).Concat(Samples(8192, 2 * 4 * 28)).ToArray();
 			Assert.Equal(expected, Player.Decode(song));
 			Assert.Equal(expected, Player.Decode(song));
 		}
