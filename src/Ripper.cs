@@ -1266,6 +1266,9 @@ namespace TestPlayer
                                     }
                                     else adpcmfile = null;
                                 }
+                                // Nothing was found: the position goes back from the check's
+                                // reads to the chunk's end, where the header-less search expects it.
+                                fileSourceBinary.BaseStream.Position = i64TempLong;
                             }
                             else if ((dwTempDouble % 16 == 0)
                                 && (ripbuffer[dwTempDouble + 1] == 0x40)

@@ -80,8 +80,9 @@ namespace TestPlayer.Tests
 		[Fact]
 		public void PlaysAnInterleavedStreamFoundWithoutHeader()
 		{
-			// The first frame of each channel's first block is silent; blocks of 0x800 bytes.
-			Data data = new Data().To(0x1000).Repeat(16, d => d
+			// The first frame of each channel's first block is silent; blocks of 0x800 bytes. Before
+			// it, an ADX-like header without the copyright that the scan checks for.
+			Data data = new Data().To(0x100).Add(0x80, 0, 0, 0x20).To(0x107).Add(2).BE(44100).BE(0x10000).Add(0x01, 0xF4).To(0x1000).Repeat(16, d => d
 				.Zeros(d.Bytes.Count < 0x2000 ? 16 : 0).Repeat(d.Bytes.Count < 0x1800 ? 0x7F : 0x80, e => e.Vag(0x11, shift: 1))
 				.Zeros(d.Bytes.Count < 0x2000 ? 16 : 0).Repeat(d.Bytes.Count < 0x2000 ? 0x7F : 0x80, e => e.Vag(0x22, shift: 1)));
 			Entry mib = Assert.Single(Open(data.To(0x20000).Save("mib.bin"), new Ripper { CheckForInterleave = true }));
