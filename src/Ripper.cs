@@ -704,8 +704,10 @@ namespace TestPlayer
                                 }
                                 else
                                 {
+                                    // The step back of 128 at the bottom of the loop starts the
+                                    // next chunk just past the SCHl tag.
                                     dwTempDouble = (uint)dwBytesRead;
-                                    fileSourceBinary.BaseStream.Position = i64Header + 4 + 128;
+                                    i64TempLong = i64Header + 4 + 128;
                                     break;
                                 }
                             }

@@ -18,9 +18,10 @@ namespace TestPlayer.Tests
 			data.Text("VAGp").BE(0x20).BE(0).BE(size).BE(rate).Zeros(12).Text(name).Zeros(16 - name.Length);
 
 		[Fact]
-		public void FindsAVagStreamAndSkipsAHeaderWithARateOutOfRange()
+		public void FindsAVagStreamAfterAFalseEaTagAndSkipsAHeaderWithARateOutOfRange()
 		{
-			Data data = new Data().To(0x1000);
+			// Before them, an SCHl tag with no SCDl after it: no EA stream.
+			Data data = new Data().To(0x800).Text("SCHl").To(0x1000);
 			VagHeader(data, 0x800, 22050, "tone").Repeat(0x80, d => d.Vag(0x21));
 			VagHeader(data.To(0x3000), 0x800, 200000, "bad").Repeat(0x80, d => d.Vag(0x21));
 			string path = data.To(0x10000).Save("two.bin");
