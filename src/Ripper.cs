@@ -64,8 +64,7 @@ namespace TestPlayer
              
             fileSourceBinary.Read(ripbuffer, 0, 60);
             // A RIFF file of form CDXA is a raw-sector image. It is handled by the sector parser
-            // instead of the header scan. In that case this method returns without closing its own
-            // reader.
+            // instead of the header scan, after this method closes its own reader.
             if ((ripbuffer[0] == 0x52) && //RIFF
                 (ripbuffer[1] == 0x49) &&
                 (ripbuffer[2] == 0x46) &&
@@ -75,6 +74,7 @@ namespace TestPlayer
                 (ripbuffer[10] == 0x58) &&
                 (ripbuffer[11] == 0x41)) 
             {
+                fileSourceBinary.Close();
                 RipCDXA(sFullPath, filefound, updatep);
                 return;
             }
@@ -356,9 +356,10 @@ namespace TestPlayer
                         for (dwTempDouble = 0; dwTempDouble < dwBytesRead - 128; dwTempDouble += 2)
                         {
                             // StopProcessNow is polled once per candidate offset. Returning here
-                            // skips the stream cleanup at the end of the method.
+                            // closes the file first.
                             if (StopProcessNow == true)
                             {
+                                fileSourceBinary.Close();
                                 return;
                             }
 
@@ -1752,6 +1753,7 @@ namespace TestPlayer
                 }
             }
             while (fileSourceBinary.BaseStream.Position < fileSourceBinary.BaseStream.Length);
+            fileSourceBinary.Close();
 
             // just in case :o)
             for (Int32 i = 0; i < 80; i++)
