@@ -371,7 +371,7 @@ namespace TestPlayer
 			{
 				flagtmp = (uint)ADPCMFile.ChannelLeft.FileBinaryReader.BaseStream.Position;
 				chartmp = ADPCMFile.ChannelLeft.FileBinaryReader.ReadChars(4);
-				if (chartmp.Length == 0)
+				if (chartmp.Length < 4)
 					return 0;
 				if (chartmp[0] == 'S' && chartmp[1] == 'C' && chartmp[2] == 'D' && chartmp[3] == 'l')
 				{
@@ -950,7 +950,7 @@ namespace TestPlayer
 			uint MPFDuration = 0;
 			if (!GotMPF)
 				return 0;
-			for (int i = 0; i <= Songs[SongID].SongOffset.Length; i++)
+			for (int i = 0; i < Songs[SongID].SongOffset.Length; i++)
 			{
 				if (Songs[SongID].SongOffset[i] == 0xFFFF) // End Flag: from source, minus one...
 				{

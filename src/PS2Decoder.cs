@@ -81,7 +81,7 @@ namespace TestPlayer
                 //Detect end of file or end of loop
                 if (ADPCMFile.NbSamplesPlayed >= ADPCMFile.TotalSamples && !ADPCMFile.CanLoop)
                 {
-                    return (int)(ADPCMFile.ChannelLeft.OutputBufferWriteOffset * (2 * ADPCMFile.NbOfChannels)) - 1;
+                    return (int)(ADPCMFile.ChannelLeft.OutputBufferWriteOffset * (2 * ADPCMFile.NbOfChannels));
                 }
 
                 if (ADPCMFile.ChannelLeft.InputDoneOffset % ADPCMFile.Interleave == 0 && ADPCMFile.ChannelLeft.InputFileReadOffset != ADPCMFile.ChannelLeft.StartOffset && ADPCMFile.Interleave != 16)
