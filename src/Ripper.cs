@@ -880,7 +880,7 @@ namespace TestPlayer
                                     adpcmfile.SourcePath = sFullPath;
                                     adpcmfile.StartOffset = i64TempLong - dwBytesRead + dwTempDouble;
                                     adpcmfile.ADPCMType = ADPCMFile.ADPCM_TYPE.MCSS;
-                                    adpcmfile.NbOfChannels = (uint)ReadInt(ref ripbuffer, dwTempDouble + 6);
+                                    adpcmfile.NbOfChannels = (uint)ReadInt(ref ripbuffer, dwTempDouble + 22);
                                     // The stream length is the end offset minus the data start
                                     // offset, both read from the header.
                                     adpcmfile.FileLength = ReadLong(ref ripbuffer, dwTempDouble + 12) - ReadLong(ref ripbuffer, dwTempDouble + 8);

@@ -43,13 +43,15 @@ namespace TestPlayer.Tests
 			Data data = new Data().To(0x1000);
 			VagHeader(data, 0x800, 22050, "tone").Repeat(0x80, d => d.Vag(0x21));
 			data.To(0x3000).Text("Svag").LE(0x800).LE(44100).LE(2).LE(0x400).To(0x3800).Repeat(0x80, d => d.Vag(0x12));
+			// MCSS: version 0x100, data from 0x800 to 0xC00, the channel count at 0x16.
+			data.To(0x5000).Text("MCSS").LE(0x100).LE(0x800).LE(0xC00).LE(48000).LE16(0).LE16(2).LE(0x200).To(0x5800).Repeat(0x40, d => d.Vag(0x12));
 			List<Entry> found = new List<Entry>();
-			Player.Open(data.To(0x10000).Save("two.bin"), new Ripper(), found.Add, (value, max) => { });
+			Player.Open(data.To(0x10000).Save("three.bin"), new Ripper(), found.Add, (value, max) => { });
 
-			Assert.Equal(new[] { ADPCMFile.ADPCM_TYPE.MONO_VAG, ADPCMFile.ADPCM_TYPE.SVAG }, found.Select(e => e.ADPCMFile.ADPCMType).ToArray());
-			Assert.Equal(new[] { 0x1000L, 0x3000 }, found.Select(e => e.ADPCMFile.StartOffset));
-			Assert.Equal(new[] { 22050, 44100 }, found.Select(e => e.ADPCMFile.SampleRate));
-			Assert.Equal(new[] { 1u, 2u }, found.Select(e => e.ADPCMFile.NbOfChannels));
+			Assert.Equal(new[] { ADPCMFile.ADPCM_TYPE.MONO_VAG, ADPCMFile.ADPCM_TYPE.SVAG, ADPCMFile.ADPCM_TYPE.MCSS }, found.Select(e => e.ADPCMFile.ADPCMType).ToArray());
+			Assert.Equal(new[] { 0x1000L, 0x3000, 0x5000 }, found.Select(e => e.ADPCMFile.StartOffset));
+			Assert.Equal(new[] { 22050, 44100, 48000 }, found.Select(e => e.ADPCMFile.SampleRate));
+			Assert.Equal(new[] { 1u, 2u, 2u }, found.Select(e => e.ADPCMFile.NbOfChannels));
 		}
 
 		[Fact]
