@@ -695,6 +695,9 @@ namespace TestPlayer
                                         fileSourceBinary.BaseStream.Position = i64Header + 4 + 128;
                                         break;
                                     }
+                                    // The next refill starts 128 bytes early, as the scan's chunks
+                                    // do, so that an SCEl in the last 128 bytes of this one is seen.
+                                    if ((bolDone == false) && (dwBytesRead == dwLoopSize)) fileSourceBinary.BaseStream.Position -= 128;
                                 }
                                 while (bolDone == false);
 

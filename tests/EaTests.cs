@@ -43,6 +43,14 @@ namespace TestPlayer.Tests
 		}
 
 		[Fact]
+		public void ListsAStreamWhoseEndTagLiesInTheLast128BytesOfA32KbWindow()
+		{
+			// 28 + 12 + 2 × (16 + 15 × 1086): the SCEl is 32652 bytes past the SCHl.
+			Data data = Stream(new Data(), new byte[] { 0x11 }, frames: 1086);
+			Assert.Single(VagTests.Open(data.To(0x10000).Save("edge.bin")));
+		}
+
+		[Fact]
 		public void PlaysOnFromWhereAFullBufferStopped()
 		{
 			// A GSTR header gives no format, so the blocks' sample counts are read as 0 and each fill
