@@ -51,15 +51,16 @@ namespace TestPlayer.Tests
 		}
 
 		[Fact]
-		public void PlaysOnFromWhereAFullBufferStopped()
+		public async Task PlaysOnFromWhereAFullBufferStopped()
 		{
 			// A GSTR header gives no format, so the blocks' sample counts are read as 0 and each fill
-			// runs until the buffer is full: 600 frames a block fill it in the second block.
+			// runs until the buffer is full: 600 frames a block fill it in the second block. A fill
+			// that starts again from the first block never ends.
 			Entry stream = Assert.Single(VagTests.Open(Stream(new Data(), new byte[] { 0x11 }, header: "GSTR", frames: 600).To(0x10000).Save("gstr.bin")));
 			Task<short[]> decode = Task.Run(() => Player.Decode(stream));
 
-			Assert.True(decode.Wait(TimeSpan.FromSeconds(10)), "The stream played its first blocks again and again.");
-			Assert.Equal(Samples(4096, 2 * 600 * 28), decode.Result);
+			Assert.Same(decode, await Task.WhenAny(decode, Task.Delay(TimeSpan.FromSeconds(10))));
+			Assert.Equal(Samples(4096, 2 * 600 * 28), await decode);
 		}
 
 		[Fact]
