@@ -155,7 +155,7 @@ namespace TestPlayer {
 			if (BufferLength < 0x14)
 				return -1;
 
-			HeaderSize = ReadIntLE(ref Buffer, 0x02);
+			HeaderSize = ReadIntBE(ref Buffer, 0x02);
 			if (HeaderSize < 2 || HeaderSize + 4 > BufferLength)
 				return -1;
 			if (Buffer[HeaderSize - 2] != 40)
@@ -168,10 +168,10 @@ namespace TestPlayer {
 			ADPCMFile.ChannelLeft.InputFileReadOffset = (uint)HeaderSize + 0x04;
 			ADPCMFile.Interleave = 18;
 			ADPCMFile.NbOfChannels = Buffer[7];
-			ADPCMFile.SampleRate = (int)ReadLongLE(ref Buffer, 0x08);
-			ADPCMFile.TotalSamples = ReadLongLE(ref Buffer, 0x0C) * ADPCMFile.NbOfChannels;
+			ADPCMFile.SampleRate = (int)ReadLongBE(ref Buffer, 0x08);
+			ADPCMFile.TotalSamples = ReadLongBE(ref Buffer, 0x0C) * ADPCMFile.NbOfChannels;
 
-			if (ReadLongLE(ref Buffer, 0x10) == 0x01F40300)
+			if (ReadLongBE(ref Buffer, 0x10) == 0x01F40300)
 			{
 				if (HeaderSize < 44)
 				{
@@ -179,12 +179,12 @@ namespace TestPlayer {
 				}
 				else
 				{
-					ADPCMFile.CanLoop = ReadLongLE(ref Buffer, 0x18) == 0x00000000 ? false : true;
-					ADPCMFile.LoopStart = ReadLongLE(ref Buffer, 0x1C) * ADPCMFile.NbOfChannels * 18 / 32;
-					ADPCMFile.LoopEnd = ReadLongLE(ref Buffer, 0x28);
+					ADPCMFile.CanLoop = ReadLongBE(ref Buffer, 0x18) == 0x00000000 ? false : true;
+					ADPCMFile.LoopStart = ReadLongBE(ref Buffer, 0x1C) * ADPCMFile.NbOfChannels * 18 / 32;
+					ADPCMFile.LoopEnd = ReadLongBE(ref Buffer, 0x28);
 				}
 			}
-			else if (ReadLongLE(ref Buffer, 0x10) == 0x01F40400)
+			else if (ReadLongBE(ref Buffer, 0x10) == 0x01F40400)
 			{
 				if (HeaderSize < 56)
 				{
@@ -192,9 +192,9 @@ namespace TestPlayer {
 				}
 				else
 				{
-					ADPCMFile.CanLoop = ReadLongLE(ref Buffer, 0x24) == 0x00000000 ? false : true;
-					ADPCMFile.LoopStart = ReadLongLE(ref Buffer, 0x28) * ADPCMFile.NbOfChannels * 18 / 32;
-					ADPCMFile.LoopEnd = ReadLongLE(ref Buffer, 0x34);
+					ADPCMFile.CanLoop = ReadLongBE(ref Buffer, 0x24) == 0x00000000 ? false : true;
+					ADPCMFile.LoopStart = ReadLongBE(ref Buffer, 0x28) * ADPCMFile.NbOfChannels * 18 / 32;
+					ADPCMFile.LoopEnd = ReadLongBE(ref Buffer, 0x34);
 				}
 			}
 			else
@@ -207,12 +207,12 @@ namespace TestPlayer {
 			return 0;
 		}
 
-		private int ReadIntLE(ref byte[] buffer, uint Offset)
+		private int ReadIntBE(ref byte[] buffer, uint Offset)
 		{
 			return buffer[Offset] << 8 | buffer[Offset + 1];
 		}
 
-		private uint ReadLongLE(ref byte[] buffer, uint Offset)
+		private uint ReadLongBE(ref byte[] buffer, uint Offset)
 		{
 			return (uint)buffer[Offset] << 24 | (uint)buffer[Offset + 1] << 16 | (uint)buffer[Offset + 2] << 8 | buffer[Offset + 3];
 		}

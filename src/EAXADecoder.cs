@@ -105,7 +105,7 @@ namespace TestPlayer
 			return Value;
 		}
 
-		private Int32 get16bitLE (byte[] InputBuffer, ref uint Offset)
+		private Int32 get16bitBE (byte[] InputBuffer, ref uint Offset)
 		{
 			Int16 Value;
 
@@ -185,8 +185,8 @@ namespace TestPlayer
 				}
 				else
 				{
-					CurrentChannel.CurrentSampleShort = get16bitLE(pBuffer, ref CurrentChannel.InputBufferReadOffset);
-					CurrentChannel.PreviousSampleShort = get16bitLE(pBuffer, ref CurrentChannel.InputBufferReadOffset);
+					CurrentChannel.CurrentSampleShort = get16bitBE(pBuffer, ref CurrentChannel.InputBufferReadOffset);
+					CurrentChannel.PreviousSampleShort = get16bitBE(pBuffer, ref CurrentChannel.InputBufferReadOffset);
 				}
 			}
 
@@ -198,12 +198,12 @@ namespace TestPlayer
 				{
 					CurrentChannel.InputBufferReadOffset++;
 
-					CurrentChannel.CurrentSampleShort = get16bitLE(pBuffer, ref CurrentChannel.InputBufferReadOffset);
-					CurrentChannel.PreviousSampleShort = get16bitLE(pBuffer, ref CurrentChannel.InputBufferReadOffset);
+					CurrentChannel.CurrentSampleShort = get16bitBE(pBuffer, ref CurrentChannel.InputBufferReadOffset);
+					CurrentChannel.PreviousSampleShort = get16bitBE(pBuffer, ref CurrentChannel.InputBufferReadOffset);
 
 					for (count = 0; count < 28; count++)
 					{
-						CurrentChannel.ChannelBuffer[CurrentChannel.OutputBufferWriteOffset++] = get16bitLE(pBuffer, ref CurrentChannel.InputBufferReadOffset);
+						CurrentChannel.ChannelBuffer[CurrentChannel.OutputBufferWriteOffset++] = get16bitBE(pBuffer, ref CurrentChannel.InputBufferReadOffset);
 					}
 					Samples += 28;
 				}
@@ -389,7 +389,7 @@ namespace TestPlayer
 					{
 						ADPCMFile.ChannelLeft.FileBinaryReader.BaseStream.Read(lebuff, 0, 4);
 						off = 2;
-						LeftSCHlsize = (uint)get16bitLE(lebuff, ref off);
+						LeftSCHlsize = (uint)get16bitBE(lebuff, ref off);
 					}
 					if (LeftSCHlsize * 2 + ADPCMFile.ChannelLeft.OutputBufferWriteOffset > ADPCMFile.BufferLength / 2 / ADPCMFile.NbOfChannels)
 					{
@@ -409,17 +409,17 @@ namespace TestPlayer
 						{
 							off = 2;
 							ADPCMFile.ChannelLeft.FileBinaryReader.BaseStream.Read(lebuff, 0, 4);
-							RightSCHlsize = (uint)get16bitLE(lebuff, ref off);
+							RightSCHlsize = (uint)get16bitBE(lebuff, ref off);
 						}
 					}
 					else
 					{
 						off = 2;
 						ADPCMFile.ChannelLeft.FileBinaryReader.BaseStream.Read(lebuff, 0, 4);
-						RightSCHlsize = (uint)get16bitLE(lebuff, ref off);
+						RightSCHlsize = (uint)get16bitBE(lebuff, ref off);
 						off = 2;
 						ADPCMFile.ChannelLeft.FileBinaryReader.BaseStream.Read(lebuff, 0, 4);
-						LeftSCHlsize = (uint)get16bitLE(lebuff, ref off);
+						LeftSCHlsize = (uint)get16bitBE(lebuff, ref off);
 
 
 						if (LeftSCHlsize > SCDlsize || LeftSCHlsize == 0 || Format == 0) // In some games LE coded, unknown versions
@@ -617,7 +617,7 @@ namespace TestPlayer
 
 			WVersion = tmpByte[4];
 			if (IsBigEndian)
-				numNoIMapRecords = CurrentDataBitstreamMuxFile.ReadIntLE(ref tmpByte, 18);
+				numNoIMapRecords = CurrentDataBitstreamMuxFile.ReadIntBE(ref tmpByte, 18);
 			else
 				numNoIMapRecords = CurrentDataBitstreamMuxFile.ReadInt(ref tmpByte, 18);
 
@@ -638,7 +638,7 @@ namespace TestPlayer
 					LsongIndex = 32;
 				LmapIndexOffset = numNoIMapRecords * 2 + LsongIndex;
 				if (IsBigEndian)
-					LASFIndexOffset = CurrentDataBitstreamMuxFile.ReadIntLE(ref tmpByte, LmapIndexOffset - 2) * 4 + 16;
+					LASFIndexOffset = CurrentDataBitstreamMuxFile.ReadIntBE(ref tmpByte, LmapIndexOffset - 2) * 4 + 16;
 				else
 					LASFIndexOffset = CurrentDataBitstreamMuxFile.ReadInt(ref tmpByte, LmapIndexOffset - 2) * 4 + 16;
 				if (LmapIndexOffset % 4 != 0)
@@ -655,7 +655,7 @@ namespace TestPlayer
 			for (Ltemp = 0; Ltemp < numNoIMapRecords; Ltemp++)
 			{
 				if (IsBigEndian)
-					MapOffset[Ltemp] = CurrentDataBitstreamMuxFile.ReadIntLE(ref tmpByte, LsongIndex + Ltemp * 2);
+					MapOffset[Ltemp] = CurrentDataBitstreamMuxFile.ReadIntBE(ref tmpByte, LsongIndex + Ltemp * 2);
 				else
 					MapOffset[Ltemp] = CurrentDataBitstreamMuxFile.ReadInt(ref tmpByte, LsongIndex + Ltemp * 2);
 			}
@@ -663,7 +663,7 @@ namespace TestPlayer
 			for (Ltemp = numNoIMapRecords, Lc = 0; Ltemp < numNoIMapRecords + numIMapRecords; Ltemp++, Lc++)
 			{
 				if (IsBigEndian)
-					MapOffset[Ltemp] = CurrentDataBitstreamMuxFile.ReadIntLE(ref tmpByte, LimapIndexOffset + Lc * 2);
+					MapOffset[Ltemp] = CurrentDataBitstreamMuxFile.ReadIntBE(ref tmpByte, LimapIndexOffset + Lc * 2);
 				else
 					MapOffset[Ltemp] = CurrentDataBitstreamMuxFile.ReadInt(ref tmpByte, LimapIndexOffset + Lc * 2);
 			}
@@ -693,7 +693,7 @@ namespace TestPlayer
 							for (Ltemp = 0; Ltemp < MapDef[i].MapNumberOfRecords; Ltemp++)
 							{
 								if (IsBigEndian)
-									MapDef[i].MapRecords[Ltemp] = CurrentDataBitstreamMuxFile.ReadIntLE(ref tmpByte, Lc + 14 + Ltemp * 4);
+									MapDef[i].MapRecords[Ltemp] = CurrentDataBitstreamMuxFile.ReadIntBE(ref tmpByte, Lc + 14 + Ltemp * 4);
 								else
 									MapDef[i].MapRecords[Ltemp] = CurrentDataBitstreamMuxFile.ReadInt(ref tmpByte, Lc + 14 + Ltemp * 4);
 							}
@@ -713,14 +713,14 @@ namespace TestPlayer
 							for (Ltemp = 0; Ltemp < MapDef[i].MapNumberOfRecords; Ltemp++)
 							{
 								if (IsBigEndian)
-									MapDef[i].MapRecords[Ltemp] = CurrentDataBitstreamMuxFile.ReadIntLE(ref tmpByte, Lc + 18 + Ltemp * 4);
+									MapDef[i].MapRecords[Ltemp] = CurrentDataBitstreamMuxFile.ReadIntBE(ref tmpByte, Lc + 18 + Ltemp * 4);
 								else
 									MapDef[i].MapRecords[Ltemp] = CurrentDataBitstreamMuxFile.ReadInt(ref tmpByte, Lc + 18 + Ltemp * 4);
 							}
 						}
 
 						if (IsBigEndian)
-							MapDef[i].MapSoundIndex = CurrentDataBitstreamMuxFile.ReadIntLE(ref tmpByte, Lc);
+							MapDef[i].MapSoundIndex = CurrentDataBitstreamMuxFile.ReadIntBE(ref tmpByte, Lc);
 						else
 							MapDef[i].MapSoundIndex = CurrentDataBitstreamMuxFile.ReadInt(ref tmpByte, Lc);
 						MapDef[i].MapCurrentRecord = 0;
@@ -739,7 +739,7 @@ namespace TestPlayer
 					for (int i = 0; i < LsectionStart; i++)
 					{
 						if (IsBigEndian)
-							ASFOffset[i] = CurrentDataBitstreamMuxFile.ReadLongLE(ref tmpByte, (uint)(LASFIndexOffset + i * 8)) * 128;
+							ASFOffset[i] = CurrentDataBitstreamMuxFile.ReadLongBE(ref tmpByte, (uint)(LASFIndexOffset + i * 8)) * 128;
 						else
 							ASFOffset[i] = CurrentDataBitstreamMuxFile.ReadLong(ref tmpByte, (uint)(LASFIndexOffset + i * 8)) * 128;
 					}
@@ -749,7 +749,7 @@ namespace TestPlayer
 					for (int i = 0; i < LsectionStart; i++)
 					{
 						if (IsBigEndian)
-							ASFOffset[i] = CurrentDataBitstreamMuxFile.ReadLongLE(ref tmpByte, (uint)(LASFIndexOffset + i * 8)) * 4;
+							ASFOffset[i] = CurrentDataBitstreamMuxFile.ReadLongBE(ref tmpByte, (uint)(LASFIndexOffset + i * 8)) * 4;
 						else
 							ASFOffset[i] = CurrentDataBitstreamMuxFile.ReadLong(ref tmpByte, (uint)(LASFIndexOffset + i * 8)) * 4;
 
@@ -761,7 +761,7 @@ namespace TestPlayer
 					for (int i = 0; i < LsectionStart; i++)
 					{
 						if (IsBigEndian)
-							ASFOffset[i] = CurrentDataBitstreamMuxFile.ReadLongLE(ref tmpByte, (uint)(LASFIndexOffset + i * 8)) * 128;
+							ASFOffset[i] = CurrentDataBitstreamMuxFile.ReadLongBE(ref tmpByte, (uint)(LASFIndexOffset + i * 8)) * 128;
 						else
 							ASFOffset[i] = CurrentDataBitstreamMuxFile.ReadLong(ref tmpByte, (uint)(LASFIndexOffset + i * 8)) * 128;
 					}

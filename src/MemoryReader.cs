@@ -10,12 +10,12 @@ namespace TestPlayer {
 			return (uint)((buffer[Offset + 3] << 24) | (buffer[Offset + 2] << 16) | (buffer[Offset + 1] << 8) | buffer[Offset]);
 		}
 
-		public uint ReadIntLE(ref byte[] buffer, uint Offset)
+		public uint ReadIntBE(ref byte[] buffer, uint Offset)
 		{
 			return (uint)((buffer[Offset] << 8) | buffer[Offset + 1]);
 		}
 
-		public uint ReadLongLE(ref byte[] buffer, uint Offset)
+		public uint ReadLongBE(ref byte[] buffer, uint Offset)
 		{
 			return (uint)((buffer[Offset] << 24) | (buffer[Offset + 1] << 16) | (buffer[Offset + 2] << 8) | buffer[Offset + 3]);
 		}

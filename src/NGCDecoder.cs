@@ -265,47 +265,47 @@ namespace TestPlayer {
 				// verify for a ADP - MSS structure
 				ADPCMFile.NbOfChannels = 1;
 				ADPCMFile.TotalSamples = (uint)(((ADPCMFile.ChannelLeft.FileBinaryReader.BaseStream.Length - 0x60) / 8) * 14);
-				ADPCMFile.SampleRate = (int)mem.ReadLongLE(ref buffer, 0x8);
-				ADPCMFile.CanLoop = mem.ReadIntLE(ref buffer, 0xC) != 0 ? true : false;
-				ADPCMFile.LoopStart = mem.ReadLongLE(ref buffer, 0x10);
-				ADPCMFile.LoopEnd = mem.ReadLongLE(ref buffer, 0x14);
+				ADPCMFile.SampleRate = (int)mem.ReadLongBE(ref buffer, 0x8);
+				ADPCMFile.CanLoop = mem.ReadIntBE(ref buffer, 0xC) != 0 ? true : false;
+				ADPCMFile.LoopStart = mem.ReadLongBE(ref buffer, 0x10);
+				ADPCMFile.LoopEnd = mem.ReadLongBE(ref buffer, 0x14);
 				for (int i = 0; i < 16; i++)
 				{
-					ADPCMFile.ChannelLeft.APDCM_Info[i] = (short)mem.ReadIntLE(ref buffer, 0x1C + (uint)i * 2);
+					ADPCMFile.ChannelLeft.APDCM_Info[i] = (short)mem.ReadIntBE(ref buffer, 0x1C + (uint)i * 2);
 				}
 				ADPCMFile.ChannelLeft.InputFileReadOffset = 0x60;
 				ADPCMFile.BufferLength = 0x00002000;
 
-				if (mem.ReadLongLE(ref buffer, 0x00000000) == 0x69616470)
+				if (mem.ReadLongBE(ref buffer, 0x00000000) == 0x69616470)
 				{
-					ADPCMFile.NbOfChannels = mem.ReadLongLE(ref buffer, 0x4);
-					ADPCMFile.Interleave = mem.ReadLongLE(ref buffer, 0x8);
+					ADPCMFile.NbOfChannels = mem.ReadLongBE(ref buffer, 0x4);
+					ADPCMFile.Interleave = mem.ReadLongBE(ref buffer, 0x8);
 					ADPCMFile.TotalSamples = (uint)(((ADPCMFile.ChannelLeft.FileBinaryReader.BaseStream.Length - 0x60) / 8) * 14);
-					ADPCMFile.SampleRate = (int)mem.ReadLongLE(ref buffer, 0xC);
+					ADPCMFile.SampleRate = (int)mem.ReadLongBE(ref buffer, 0xC);
 					for (int SampleRateLoop = 0; SampleRateLoop < 16; SampleRateLoop++)
 					{
-						ADPCMFile.ChannelLeft.APDCM_Info[SampleRateLoop] = (short)mem.ReadIntLE(ref buffer, 0x3C + (uint)SampleRateLoop * 2);
+						ADPCMFile.ChannelLeft.APDCM_Info[SampleRateLoop] = (short)mem.ReadIntBE(ref buffer, 0x3C + (uint)SampleRateLoop * 2);
 					}
-					ADPCMFile.ChannelLeft.InputFileReadOffset = mem.ReadLongLE(ref buffer, 0x1c);
+					ADPCMFile.ChannelLeft.InputFileReadOffset = mem.ReadLongBE(ref buffer, 0x1c);
 					for (int SampleRateLoop = 0; SampleRateLoop < 16; SampleRateLoop++)
 					{
-						ADPCMFile.ChannelRight.APDCM_Info[SampleRateLoop] = (short)mem.ReadIntLE(ref buffer, 0x9C + (uint)SampleRateLoop * 2);
+						ADPCMFile.ChannelRight.APDCM_Info[SampleRateLoop] = (short)mem.ReadIntBE(ref buffer, 0x9C + (uint)SampleRateLoop * 2);
 					}
 					ADPCMFile.ChannelRight.InputFileReadOffset = 0xF0 + ADPCMFile.Interleave;
 					ADPCMFile.BufferLength = ADPCMFile.Interleave * 8;
 				}
-				else if (buffer[4] == buffer[20] && buffer[5] == buffer[21] && buffer[6] == buffer[22] && buffer[7] == buffer[23] && mem.ReadIntLE(ref buffer, 0x7c) != 0)
+				else if (buffer[4] == buffer[20] && buffer[5] == buffer[21] && buffer[6] == buffer[22] && buffer[7] == buffer[23] && mem.ReadIntBE(ref buffer, 0x7c) != 0)
 				{
 					ADPCMFile.NbOfChannels = 2;
 					ADPCMFile.TotalSamples = (uint)(((ADPCMFile.ChannelLeft.FileBinaryReader.BaseStream.Length - 0x60) / 8) * 14);
-					ADPCMFile.SampleRate = (int)mem.ReadLongLE(ref buffer, 0x8);
+					ADPCMFile.SampleRate = (int)mem.ReadLongBE(ref buffer, 0x8);
 					for (int SampleRateLoop = 0; SampleRateLoop < 16; SampleRateLoop++)
 					{
-						ADPCMFile.ChannelLeft.APDCM_Info[SampleRateLoop] = (short)mem.ReadIntLE(ref buffer, 0x1C + (uint)SampleRateLoop * 2);
+						ADPCMFile.ChannelLeft.APDCM_Info[SampleRateLoop] = (short)mem.ReadIntBE(ref buffer, 0x1C + (uint)SampleRateLoop * 2);
 					}
 					for (int SampleRateLoop = 0; SampleRateLoop < 16; SampleRateLoop++)
 					{
-						ADPCMFile.ChannelRight.APDCM_Info[SampleRateLoop] = (short)mem.ReadIntLE(ref buffer, 0x7C + (uint)SampleRateLoop * 2);
+						ADPCMFile.ChannelRight.APDCM_Info[SampleRateLoop] = (short)mem.ReadIntBE(ref buffer, 0x7C + (uint)SampleRateLoop * 2);
 					}
 					ADPCMFile.Interleave = 0x00001000;
 					ADPCMFile.ChannelLeft.InputFileReadOffset = 0xC0;
@@ -319,7 +319,7 @@ namespace TestPlayer {
 					ADPCMFile.ChannelLeft.InputFileReadOffset = 0xC0;
 					for (int SampleRateLoop = 0; SampleRateLoop < 16; SampleRateLoop++)
 					{
-						ADPCMFile.ChannelRight.APDCM_Info[SampleRateLoop] = (short)mem.ReadIntLE(ref buffer, 0x7C + (uint)SampleRateLoop * 2);
+						ADPCMFile.ChannelRight.APDCM_Info[SampleRateLoop] = (short)mem.ReadIntBE(ref buffer, 0x7C + (uint)SampleRateLoop * 2);
 					}
 					ADPCMFile.Interleave = 0x00001000;
 					ADPCMFile.ChannelRight.InputFileReadOffset = 0xC0 + ADPCMFile.Interleave;
@@ -340,14 +340,14 @@ namespace TestPlayer {
 					}
 
 					ADPCMFile.TotalSamples = (uint)(((ADPCMFile.ChannelLeft.FileBinaryReader.BaseStream.Length - 0xE0) / 8) * 14);
-					ADPCMFile.SampleRate = (int)mem.ReadLongLE(ref buffer, 0x28);
-					ADPCMFile.CanLoop = mem.ReadIntLE(ref buffer, 0xC) != 0 ? true : false;
-					ADPCMFile.LoopStart = mem.ReadLongLE(ref buffer, 0x10);
-					ADPCMFile.LoopEnd = mem.ReadLongLE(ref buffer, 0x14);
+					ADPCMFile.SampleRate = (int)mem.ReadLongBE(ref buffer, 0x28);
+					ADPCMFile.CanLoop = mem.ReadIntBE(ref buffer, 0xC) != 0 ? true : false;
+					ADPCMFile.LoopStart = mem.ReadLongBE(ref buffer, 0x10);
+					ADPCMFile.LoopEnd = mem.ReadLongBE(ref buffer, 0x14);
 
 					for (int SampleRateLoop = 0; SampleRateLoop < 16; SampleRateLoop++)
 					{
-						ADPCMFile.ChannelLeft.APDCM_Info[SampleRateLoop] = (short)mem.ReadIntLE(ref buffer, 0x3C + (uint)SampleRateLoop * 2);
+						ADPCMFile.ChannelLeft.APDCM_Info[SampleRateLoop] = (short)mem.ReadIntBE(ref buffer, 0x3C + (uint)SampleRateLoop * 2);
 					}
 
 					ADPCMFile.ChannelLeft.InputFileReadOffset = 0xE0;
@@ -355,7 +355,7 @@ namespace TestPlayer {
 					{
 						for (int SampleRateLoop = 0; SampleRateLoop < 16; SampleRateLoop++)
 						{
-							ADPCMFile.ChannelRight.APDCM_Info[SampleRateLoop] = (short)mem.ReadIntLE(ref buffer, 0x9C + (uint)SampleRateLoop * 2);
+							ADPCMFile.ChannelRight.APDCM_Info[SampleRateLoop] = (short)mem.ReadIntBE(ref buffer, 0x9C + (uint)SampleRateLoop * 2);
 						}
 						ADPCMFile.Interleave = 0x00000800;
 						ADPCMFile.ChannelRight.InputFileReadOffset = 0x8E0;
@@ -368,14 +368,14 @@ namespace TestPlayer {
 				{
 					ADPCMFile.NbOfChannels = 2;
 					ADPCMFile.TotalSamples = (uint)(((ADPCMFile.ChannelLeft.FileBinaryReader.BaseStream.Length - 0x60) / 8) * 14);
-					ADPCMFile.SampleRate = (int)mem.ReadLongLE(ref buffer, 0x4);
+					ADPCMFile.SampleRate = (int)mem.ReadLongBE(ref buffer, 0x4);
 					for (int SampleRateLoop = 0; SampleRateLoop < 16; SampleRateLoop++)
 					{
-						ADPCMFile.ChannelLeft.APDCM_Info[SampleRateLoop] = (short)mem.ReadIntLE(ref buffer, 0x90 + (uint)SampleRateLoop * 2);
+						ADPCMFile.ChannelLeft.APDCM_Info[SampleRateLoop] = (short)mem.ReadIntBE(ref buffer, 0x90 + (uint)SampleRateLoop * 2);
 					}
 					for (int SampleRateLoop = 0; SampleRateLoop < 16; SampleRateLoop++)
 					{
-						ADPCMFile.ChannelRight.APDCM_Info[SampleRateLoop] = (short)mem.ReadIntLE(ref buffer, 0xD0 + (uint)SampleRateLoop * 2);
+						ADPCMFile.ChannelRight.APDCM_Info[SampleRateLoop] = (short)mem.ReadIntBE(ref buffer, 0xD0 + (uint)SampleRateLoop * 2);
 					}
 					ADPCMFile.Interleave = 0x00000100;
 					ADPCMFile.ChannelLeft.InputFileReadOffset = 0x00000800;
@@ -383,18 +383,18 @@ namespace TestPlayer {
 					ADPCMFile.ChannelRight.InputFileReadOffset = 0x00000800 + 0x00000100;
 				}
 				// verify for a DISNEYGAME STEREO structure	
-				else if (buffer[0x04] == buffer[0x64] && buffer[0x05] == buffer[0x65] && buffer[0x06] == buffer[0x66] && buffer[0x07] == buffer[0x67] && mem.ReadIntLE(ref buffer, 0x77) != 0 && mem.ReadLong(ref buffer, 0x45) != 0)
+				else if (buffer[0x04] == buffer[0x64] && buffer[0x05] == buffer[0x65] && buffer[0x06] == buffer[0x66] && buffer[0x07] == buffer[0x67] && mem.ReadIntBE(ref buffer, 0x77) != 0 && mem.ReadLong(ref buffer, 0x45) != 0)
 				{
 					ADPCMFile.NbOfChannels = 2;
 					ADPCMFile.TotalSamples = (uint)(((ADPCMFile.ChannelLeft.FileBinaryReader.BaseStream.Length - 0x60) / 8) * 14);
-					ADPCMFile.SampleRate = (int)mem.ReadLongLE(ref buffer, 0x8);
+					ADPCMFile.SampleRate = (int)mem.ReadLongBE(ref buffer, 0x8);
 					for (int SampleRateLoop = 0; SampleRateLoop < 16; SampleRateLoop++)
 					{
-						ADPCMFile.ChannelLeft.APDCM_Info[SampleRateLoop] = (short)mem.ReadIntLE(ref buffer, 0x1C + (uint)SampleRateLoop * 2);
+						ADPCMFile.ChannelLeft.APDCM_Info[SampleRateLoop] = (short)mem.ReadIntBE(ref buffer, 0x1C + (uint)SampleRateLoop * 2);
 					}
 					for (int SampleRateLoop = 0; SampleRateLoop < 16; SampleRateLoop++)
 					{
-						ADPCMFile.ChannelRight.APDCM_Info[SampleRateLoop] = (short)mem.ReadIntLE(ref buffer, 0x7C + (uint)SampleRateLoop * 2);
+						ADPCMFile.ChannelRight.APDCM_Info[SampleRateLoop] = (short)mem.ReadIntBE(ref buffer, 0x7C + (uint)SampleRateLoop * 2);
 					}
 					ADPCMFile.PlayContinuous = true;
 					ADPCMFile.ChannelLeft.InputFileReadOffset = 0xC0;
@@ -402,18 +402,18 @@ namespace TestPlayer {
 					ADPCMFile.ChannelRight.InputFileReadOffset = 0xC0 + ADPCMFile.Interleave;
 				}
 				// verify for a CIRCUS CHARLIE MEMORIES structure	
-				else if (buffer[0x04] == buffer[0x64] && buffer[0x05] == buffer[0x65] && buffer[0x06] == buffer[0x66] && buffer[0x07] == buffer[0x67] && mem.ReadIntLE(ref buffer, 0x77) != 0 && mem.ReadLong(ref buffer, 0x45) == 0)
+				else if (buffer[0x04] == buffer[0x64] && buffer[0x05] == buffer[0x65] && buffer[0x06] == buffer[0x66] && buffer[0x07] == buffer[0x67] && mem.ReadIntBE(ref buffer, 0x77) != 0 && mem.ReadLong(ref buffer, 0x45) == 0)
 				{
 					ADPCMFile.NbOfChannels = 2;
 					ADPCMFile.TotalSamples = (uint)(((ADPCMFile.ChannelLeft.FileBinaryReader.BaseStream.Length - 0x60) / 8) * 14);
-					ADPCMFile.SampleRate = (int)mem.ReadLongLE(ref buffer, 0x8);
+					ADPCMFile.SampleRate = (int)mem.ReadLongBE(ref buffer, 0x8);
 					for (int SampleRateLoop = 0; SampleRateLoop < 16; SampleRateLoop++)
 					{
-						ADPCMFile.ChannelLeft.APDCM_Info[SampleRateLoop] = (short)mem.ReadIntLE(ref buffer, 0x1C + (uint)SampleRateLoop * 2);
+						ADPCMFile.ChannelLeft.APDCM_Info[SampleRateLoop] = (short)mem.ReadIntBE(ref buffer, 0x1C + (uint)SampleRateLoop * 2);
 					}
 					for (int SampleRateLoop = 0; SampleRateLoop < 16; SampleRateLoop++)
 					{
-						ADPCMFile.ChannelRight.APDCM_Info[SampleRateLoop] = (short)mem.ReadIntLE(ref buffer, 0x7C + (uint)SampleRateLoop * 2);
+						ADPCMFile.ChannelRight.APDCM_Info[SampleRateLoop] = (short)mem.ReadIntBE(ref buffer, 0x7C + (uint)SampleRateLoop * 2);
 					}
 					if (buffer[0x4A] == 0xFF)
 					{
@@ -433,13 +433,13 @@ namespace TestPlayer {
 					// One channel, two when the right one is the R file of an L/R pair.
 					ADPCMFile.NbOfChannels = ADPCMFile.ChannelLeft.FileBinaryReader != ADPCMFile.ChannelRight.FileBinaryReader ? 2u : 1u;
 					ADPCMFile.TotalSamples = (uint)(((ADPCMFile.ChannelLeft.FileBinaryReader.BaseStream.Length - 0x60) / 8) * 14);
-					ADPCMFile.SampleRate = (int)mem.ReadLongLE(ref buffer, 0x8);
-					ADPCMFile.CanLoop = mem.ReadIntLE(ref buffer, 0xC) != 0 ? true : false;
-					ADPCMFile.LoopStart = mem.ReadLongLE(ref buffer, 0x10);
-					ADPCMFile.LoopEnd = mem.ReadLongLE(ref buffer, 0x14);
+					ADPCMFile.SampleRate = (int)mem.ReadLongBE(ref buffer, 0x8);
+					ADPCMFile.CanLoop = mem.ReadIntBE(ref buffer, 0xC) != 0 ? true : false;
+					ADPCMFile.LoopStart = mem.ReadLongBE(ref buffer, 0x10);
+					ADPCMFile.LoopEnd = mem.ReadLongBE(ref buffer, 0x14);
 					for (int i = 0; i < 16; i++)
 					{
-						ADPCMFile.ChannelLeft.APDCM_Info[i] = (short)mem.ReadIntLE(ref buffer, 0x1C + (uint)i * 2);
+						ADPCMFile.ChannelLeft.APDCM_Info[i] = (short)mem.ReadIntBE(ref buffer, 0x1C + (uint)i * 2);
 					}
 					ADPCMFile.ChannelLeft.InputFileReadOffset = 0x60;
 					if (ADPCMFile.ChannelRight.FileBinaryReader != null)
@@ -450,7 +450,7 @@ namespace TestPlayer {
 							ADPCMFile.ChannelRight.FileBinaryReader.Read(buffer, 0x00, 0x3C);
 							for (int SampleRateLoop = 0; SampleRateLoop < 16; SampleRateLoop++)
 							{
-								ADPCMFile.ChannelRight.APDCM_Info[SampleRateLoop] = (short)mem.ReadIntLE(ref buffer, 0x1C + (uint)SampleRateLoop * 2);
+								ADPCMFile.ChannelRight.APDCM_Info[SampleRateLoop] = (short)mem.ReadIntBE(ref buffer, 0x1C + (uint)SampleRateLoop * 2);
 							}
 							ADPCMFile.ChannelRight.InputFileReadOffset = 0x60;
 						}

@@ -326,8 +326,8 @@ namespace TestPlayer
 			MemoryReader memory = new MemoryReader();
 			for (uint i = 0; i < 16; i++)
 			{
-				file.ChannelLeft.APDCM_Info[i] = (short)memory.ReadIntLE(ref header, left + i * 2);
-				file.ChannelRight.APDCM_Info[i] = (short)memory.ReadIntLE(ref header, right + i * 2);
+				file.ChannelLeft.APDCM_Info[i] = (short)memory.ReadIntBE(ref header, left + i * 2);
+				file.ChannelRight.APDCM_Info[i] = (short)memory.ReadIntBE(ref header, right + i * 2);
 			}
 		}
 
@@ -385,7 +385,7 @@ namespace TestPlayer
 		{
 			reader.BaseStream.Position = position;
 			byte[] bytes = reader.ReadBytes(4);
-			return new MemoryReader().ReadLongLE(ref bytes, 0);
+			return new MemoryReader().ReadLongBE(ref bytes, 0);
 		}
 
 		static string Tag(BinaryReader reader, long position)

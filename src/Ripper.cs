@@ -503,9 +503,9 @@ namespace TestPlayer
                                     adpcmfile.SourcePath = sFullPath;
                                     adpcmfile.ADPCMType = ADPCMFile.ADPCM_TYPE.GCUB;
                                     adpcmfile.StartOffset = i64TempLong - dwBytesRead + dwTempDouble;
-                                    adpcmfile.NbOfChannels = ReadLongLE(ref ripbuffer, dwTempDouble + 4);
-                                    adpcmfile.SampleRate = (int)ReadLongLE(ref ripbuffer, dwTempDouble + 8);
-                                    adpcmfile.FileLength = ReadLongLE(ref ripbuffer, dwTempDouble + 12);
+                                    adpcmfile.NbOfChannels = ReadLongBE(ref ripbuffer, dwTempDouble + 4);
+                                    adpcmfile.SampleRate = (int)ReadLongBE(ref ripbuffer, dwTempDouble + 8);
+                                    adpcmfile.FileLength = ReadLongBE(ref ripbuffer, dwTempDouble + 12);
                                     // Each 16 bytes hold 14 samples here: FileLength 1600 gives
                                     // 1400 samples per channel, which is then multiplied by the
                                     // channel count.
@@ -726,7 +726,7 @@ namespace TestPlayer
                                 // A value of 32 or less at offset 4 is the version field of an
                                 // ordinary VAG header. Higher values skip to the VAGx, VAGm and
                                 // Stereo checks below.
-                                if (ReadLongLE(ref ripbuffer, dwTempDouble + 4) <= 32)
+                                if (ReadLongBE(ref ripbuffer, dwTempDouble + 4) <= 32)
                                 {
                                     // check for stero vag
                                     if (ripbuffer[dwTempDouble + 32] != 'S'
@@ -744,13 +744,13 @@ namespace TestPlayer
                                         // FileLength is the data size plus the 32-byte header. The
                                         // "pGAV" interleaved variant instead uses a 0x800-byte
                                         // header and doubles the data size for two channels.
-                                        adpcmfile.FileLength = (ReadLongLE(ref ripbuffer, dwTempDouble + 12) * adpcmfile.NbOfChannels) + 32;
+                                        adpcmfile.FileLength = (ReadLongBE(ref ripbuffer, dwTempDouble + 12) * adpcmfile.NbOfChannels) + 32;
                                         // check for vag stero interleave v0.21
                                         if (ripbuffer[dwTempDouble + 3] == 'i')
                                         {
                                             adpcmfile.ADPCMType = ADPCMFile.ADPCM_TYPE.VAG_STEREO_INTERLEAVE;
                                             adpcmfile.NbOfChannels = 2;
-                                            adpcmfile.FileLength = (ReadLongLE(ref ripbuffer, dwTempDouble + 12) * adpcmfile.NbOfChannels) + 0x800;
+                                            adpcmfile.FileLength = (ReadLongBE(ref ripbuffer, dwTempDouble + 12) * adpcmfile.NbOfChannels) + 0x800;
                                         }
                                         else
                                         {
@@ -763,7 +763,7 @@ namespace TestPlayer
                                             while (ripbuffer[dwTempDouble + 32 + dwTempDouble2] != '\0');
                                         }
 
-                                        adpcmfile.SampleRate = (int)ReadLongLE(ref ripbuffer, dwTempDouble + 16);
+                                        adpcmfile.SampleRate = (int)ReadLongBE(ref ripbuffer, dwTempDouble + 16);
 
                                         if ((adpcmfile.SampleRate >= 11025) && (adpcmfile.SampleRate <= 96000))
                                         {
@@ -788,8 +788,8 @@ namespace TestPlayer
                                     adpcmfile.StartOffset = i64TempLong - dwBytesRead + dwTempDouble;
                                     adpcmfile.ADPCMType = ADPCMFile.ADPCM_TYPE.STERO_VAG;
                                     adpcmfile.NbOfChannels = 2;
-                                    adpcmfile.FileLength = ReadLongLE(ref ripbuffer, dwTempDouble + 12) + 32;
-                                    adpcmfile.SampleRate = (int)ReadLongLE(ref ripbuffer, dwTempDouble + 16);
+                                    adpcmfile.FileLength = ReadLongBE(ref ripbuffer, dwTempDouble + 12) + 32;
+                                    adpcmfile.SampleRate = (int)ReadLongBE(ref ripbuffer, dwTempDouble + 16);
                                     adpcmfile.TotalSamples = ((adpcmfile.FileLength - 32) * 28) / 16;
                                     filefound(adpcmfile);
                                     fileSourceBinary.BaseStream.Position = adpcmfile.StartOffset + adpcmfile.FileLength + 128;
@@ -856,9 +856,9 @@ namespace TestPlayer
                                 adpcmfile.SourcePath = sFullPath;
                                 adpcmfile.StartOffset = i64TempLong - dwBytesRead + dwTempDouble;
                                 adpcmfile.ADPCMType = ADPCMFile.ADPCM_TYPE.STR2;
-                                adpcmfile.NbOfChannels = ReadLongLE(ref ripbuffer, dwTempDouble + 16);
-                                adpcmfile.FileLength = ReadLongLE(ref ripbuffer, dwTempDouble + 4) + ReadLongLE(ref ripbuffer, dwTempDouble + 8);
-                                adpcmfile.SampleRate = (int)ReadLongLE(ref ripbuffer, dwTempDouble + 12);
+                                adpcmfile.NbOfChannels = ReadLongBE(ref ripbuffer, dwTempDouble + 16);
+                                adpcmfile.FileLength = ReadLongBE(ref ripbuffer, dwTempDouble + 4) + ReadLongBE(ref ripbuffer, dwTempDouble + 8);
+                                adpcmfile.SampleRate = (int)ReadLongBE(ref ripbuffer, dwTempDouble + 12);
                                 if ((adpcmfile.SampleRate >= 11025) && (adpcmfile.SampleRate <= 96000))
                                 {
                                     adpcmfile.TotalSamples = (adpcmfile.FileLength - 32) / 16 * 28;
@@ -1022,16 +1022,16 @@ namespace TestPlayer
                                 && (ripbuffer[dwTempDouble + 5] == 'S')
                                 && (ripbuffer[dwTempDouble + 6] == 'T'))
                             {
-                                if ((ReadLongLE(ref ripbuffer, dwTempDouble + 8) >= 11025) && (ReadLongLE(ref ripbuffer, dwTempDouble + 8) <= 96000))
+                                if ((ReadLongBE(ref ripbuffer, dwTempDouble + 8) >= 11025) && (ReadLongBE(ref ripbuffer, dwTempDouble + 8) <= 96000))
                                 {
                                     adpcmfile = new ADPCMFile();
-                                    adpcmfile.NbOfChannels = ReadLongLE(ref ripbuffer, dwTempDouble + 12);
+                                    adpcmfile.NbOfChannels = ReadLongBE(ref ripbuffer, dwTempDouble + 12);
                                     adpcmfile.SourcePath = sFullPath;
                                     adpcmfile.StartOffset = i64TempLong - dwBytesRead + dwTempDouble;
                                     adpcmfile.ADPCMType = ADPCMFile.ADPCM_TYPE.NGC_HALPST;
-                                    adpcmfile.SampleRate = (int)ReadLongLE(ref ripbuffer, dwTempDouble + 8);
-                                    adpcmfile.FileLength = ReadLongLE(ref ripbuffer, dwTempDouble + 24);
-                                    adpcmfile.TotalSamples = ReadLongLE(ref ripbuffer, dwTempDouble + 24) * 14 / 16;
+                                    adpcmfile.SampleRate = (int)ReadLongBE(ref ripbuffer, dwTempDouble + 8);
+                                    adpcmfile.FileLength = ReadLongBE(ref ripbuffer, dwTempDouble + 24);
+                                    adpcmfile.TotalSamples = ReadLongBE(ref ripbuffer, dwTempDouble + 24) * 14 / 16;
 
                                     filefound(adpcmfile);
                                     fileSourceBinary.BaseStream.Position = adpcmfile.StartOffset + adpcmfile.FileLength + 128;
@@ -1197,8 +1197,8 @@ namespace TestPlayer
                             }
                             else if ((ripbuffer[dwTempDouble] == 0x80) &&
                                      (ripbuffer[dwTempDouble + 1] == 0x00) &&
-                                     (((ripbuffer[dwTempDouble + 7] == 0x01) && (ReadLongLE(ref ripbuffer, dwTempDouble + 8) <= 48000)) ||
-                                      ((ripbuffer[dwTempDouble + 7] == 0x02) && (ReadLongLE(ref ripbuffer, dwTempDouble + 8) <= 48000))) &&
+                                     (((ripbuffer[dwTempDouble + 7] == 0x01) && (ReadLongBE(ref ripbuffer, dwTempDouble + 8) <= 48000)) ||
+                                      ((ripbuffer[dwTempDouble + 7] == 0x02) && (ReadLongBE(ref ripbuffer, dwTempDouble + 8) <= 48000))) &&
                                      (ripbuffer[dwTempDouble + 16] == 0x01) &&
                                      (ripbuffer[dwTempDouble + 17] == 0xF4))
                             {
@@ -1209,7 +1209,7 @@ namespace TestPlayer
                                 // The absolute offset of the 0x80 0x00 marker. Bytes 2 and 3
                                 // (big-endian) give the offset from this marker to the data.
                                 i64TestPointer = i64TempLong + dwTempDouble - dwBytesRead;
-                                i64TestPointerLinkFlag = ReadIntLE(ref ripbuffer, dwTempDouble + 2);
+                                i64TestPointerLinkFlag = ReadIntBE(ref ripbuffer, dwTempDouble + 2);
                                 if ((ripbuffer[dwTempDouble + 16] == 0x01) &&
                                     (ripbuffer[dwTempDouble + 17] == 0xF4) &&
                                     (ripbuffer[dwTempDouble + 18] == 0x04) &&
@@ -1252,8 +1252,8 @@ namespace TestPlayer
 
                                         adpcmfile.StartOffset = i64TestPointer;
                                         adpcmfile.NbOfChannels = ripbuffer[dwTempDouble + 7];
-                                        adpcmfile.TotalSamples = ReadLongLE(ref ripbuffer, dwTempDouble + 12) * adpcmfile.NbOfChannels;
-                                        adpcmfile.SampleRate = (int)ReadLongLE(ref ripbuffer, dwTempDouble + 8);
+                                        adpcmfile.TotalSamples = ReadLongBE(ref ripbuffer, dwTempDouble + 12) * adpcmfile.NbOfChannels;
+                                        adpcmfile.SampleRate = (int)ReadLongBE(ref ripbuffer, dwTempDouble + 8);
                                         // Each 18-byte ADX frame holds 32 samples, so 3200 samples
                                         // give 100 frames of 1800 bytes. The header span and 16
                                         // bytes are then added to that.
@@ -1829,13 +1829,12 @@ namespace TestPlayer
         /// 08 give 0x08640001. ReadInt does the same for two bytes.
         /// </summary>
         private uint ReadLong(ref byte[] buffer, uint Offset) { return (uint)((buffer[Offset + 3] << 24) + (buffer[Offset + 2] << 16) + (buffer[Offset + 1] << 8) + (buffer[Offset])); }
-        private int ReadIntLE(ref byte[] buffer, uint Offset) { return ((buffer[Offset] << 8) | buffer[Offset + 1]); }
+        private int ReadIntBE(ref byte[] buffer, uint Offset) { return ((buffer[Offset] << 8) | buffer[Offset + 1]); }
         /// <summary>
-        /// ReadLongLE assembles four bytes with the highest byte first (big-endian), despite the
-        /// suffix: bytes 00 00 AC 44 give 44100. ReadIntLE does the same for two bytes. Headers
-        /// read with the LE helpers store their fields in big-endian order.
+        /// ReadLongBE assembles four bytes with the highest byte first (big-endian): bytes 00 00 AC 44
+        /// give 44100. ReadIntBE does the same for two bytes.
         /// </summary>
-        private uint ReadLongLE(ref byte[] buffer, uint Offset) { return (uint)((buffer[Offset] << 24) + (buffer[Offset + 1] << 16) + (buffer[Offset + 2] << 8) + (buffer[Offset + 3])); }
+        private uint ReadLongBE(ref byte[] buffer, uint Offset) { return (uint)((buffer[Offset] << 24) + (buffer[Offset + 1] << 16) + (buffer[Offset + 2] << 8) + (buffer[Offset + 3])); }
 
         // byte->nibble stuff
         private byte HINIBBLE(byte bByte) { return (byte)((bByte & 0xF0) >> 4); }
