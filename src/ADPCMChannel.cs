@@ -16,7 +16,7 @@ namespace TestPlayer
 		public uint InputBufferReadOffset;
 		public int[] ChannelBuffer;
 		public ulong OutputBufferWriteOffset;
-		public short[] APDCM_Info;
+		public short[] Coefficients;
 		public uint StartOffset;
 		public double PreviousSample = 0.0;
 		public double CurrentSample = 0.0;
@@ -31,7 +31,7 @@ namespace TestPlayer
 
 		public ADPCMChannel()
 		{
-			APDCM_Info = new short[16];		
+			Coefficients = new short[16];		
 			// Holds MAX_BLOCK samples. Fill loops stop based on BufferLength, and that limit must
 			// keep the write offset within this size.
 			ChannelBuffer = new int[MAX_BLOCK];		

@@ -119,8 +119,8 @@ namespace TestPlayer {
 				unchecked { outsampl = (int)x; }
 				outsampl <<= 11;
 
-				outsampl += CurrentChannel.APDCM_Info[CoefTableIndex * 2 + 0] * CurrentChannel.PreviousSampleShort;
-				outsampl += CurrentChannel.APDCM_Info[CoefTableIndex * 2 + 1] * CurrentChannel.CurrentSampleShort;
+				outsampl += CurrentChannel.Coefficients[CoefTableIndex * 2 + 0] * CurrentChannel.PreviousSampleShort;
+				outsampl += CurrentChannel.Coefficients[CoefTableIndex * 2 + 1] * CurrentChannel.CurrentSampleShort;
 				outsampl += 0x400;
 
 				outsampl >>= 11;
@@ -271,7 +271,7 @@ namespace TestPlayer {
 				ADPCMFile.LoopEnd = mem.ReadLongBE(ref buffer, 0x14);
 				for (int i = 0; i < 16; i++)
 				{
-					ADPCMFile.ChannelLeft.APDCM_Info[i] = (short)mem.ReadIntBE(ref buffer, 0x1C + (uint)i * 2);
+					ADPCMFile.ChannelLeft.Coefficients[i] = (short)mem.ReadIntBE(ref buffer, 0x1C + (uint)i * 2);
 				}
 				ADPCMFile.ChannelLeft.InputFileReadOffset = 0x60;
 				ADPCMFile.BufferLength = 0x00002000;
@@ -282,14 +282,14 @@ namespace TestPlayer {
 					ADPCMFile.Interleave = mem.ReadLongBE(ref buffer, 0x8);
 					ADPCMFile.TotalSamples = (uint)(((ADPCMFile.ChannelLeft.FileBinaryReader.BaseStream.Length - 0x60) / 8) * 14);
 					ADPCMFile.SampleRate = (int)mem.ReadLongBE(ref buffer, 0xC);
-					for (int SampleRateLoop = 0; SampleRateLoop < 16; SampleRateLoop++)
+					for (int i = 0; i < 16; i++)
 					{
-						ADPCMFile.ChannelLeft.APDCM_Info[SampleRateLoop] = (short)mem.ReadIntBE(ref buffer, 0x3C + (uint)SampleRateLoop * 2);
+						ADPCMFile.ChannelLeft.Coefficients[i] = (short)mem.ReadIntBE(ref buffer, 0x3C + (uint)i * 2);
 					}
 					ADPCMFile.ChannelLeft.InputFileReadOffset = mem.ReadLongBE(ref buffer, 0x1c);
-					for (int SampleRateLoop = 0; SampleRateLoop < 16; SampleRateLoop++)
+					for (int i = 0; i < 16; i++)
 					{
-						ADPCMFile.ChannelRight.APDCM_Info[SampleRateLoop] = (short)mem.ReadIntBE(ref buffer, 0x9C + (uint)SampleRateLoop * 2);
+						ADPCMFile.ChannelRight.Coefficients[i] = (short)mem.ReadIntBE(ref buffer, 0x9C + (uint)i * 2);
 					}
 					ADPCMFile.ChannelRight.InputFileReadOffset = 0xF0 + ADPCMFile.Interleave;
 					ADPCMFile.BufferLength = ADPCMFile.Interleave * 8;
@@ -299,13 +299,13 @@ namespace TestPlayer {
 					ADPCMFile.NbOfChannels = 2;
 					ADPCMFile.TotalSamples = (uint)(((ADPCMFile.ChannelLeft.FileBinaryReader.BaseStream.Length - 0x60) / 8) * 14);
 					ADPCMFile.SampleRate = (int)mem.ReadLongBE(ref buffer, 0x8);
-					for (int SampleRateLoop = 0; SampleRateLoop < 16; SampleRateLoop++)
+					for (int i = 0; i < 16; i++)
 					{
-						ADPCMFile.ChannelLeft.APDCM_Info[SampleRateLoop] = (short)mem.ReadIntBE(ref buffer, 0x1C + (uint)SampleRateLoop * 2);
+						ADPCMFile.ChannelLeft.Coefficients[i] = (short)mem.ReadIntBE(ref buffer, 0x1C + (uint)i * 2);
 					}
-					for (int SampleRateLoop = 0; SampleRateLoop < 16; SampleRateLoop++)
+					for (int i = 0; i < 16; i++)
 					{
-						ADPCMFile.ChannelRight.APDCM_Info[SampleRateLoop] = (short)mem.ReadIntBE(ref buffer, 0x7C + (uint)SampleRateLoop * 2);
+						ADPCMFile.ChannelRight.Coefficients[i] = (short)mem.ReadIntBE(ref buffer, 0x7C + (uint)i * 2);
 					}
 					ADPCMFile.Interleave = 0x00001000;
 					ADPCMFile.ChannelLeft.InputFileReadOffset = 0xC0;
@@ -317,9 +317,9 @@ namespace TestPlayer {
 				{
 					ADPCMFile.NbOfChannels = 2;
 					ADPCMFile.ChannelLeft.InputFileReadOffset = 0xC0;
-					for (int SampleRateLoop = 0; SampleRateLoop < 16; SampleRateLoop++)
+					for (int i = 0; i < 16; i++)
 					{
-						ADPCMFile.ChannelRight.APDCM_Info[SampleRateLoop] = (short)mem.ReadIntBE(ref buffer, 0x7C + (uint)SampleRateLoop * 2);
+						ADPCMFile.ChannelRight.Coefficients[i] = (short)mem.ReadIntBE(ref buffer, 0x7C + (uint)i * 2);
 					}
 					ADPCMFile.Interleave = 0x00001000;
 					ADPCMFile.ChannelRight.InputFileReadOffset = 0xC0 + ADPCMFile.Interleave;
@@ -345,17 +345,17 @@ namespace TestPlayer {
 					ADPCMFile.LoopStart = mem.ReadLongBE(ref buffer, 0x10);
 					ADPCMFile.LoopEnd = mem.ReadLongBE(ref buffer, 0x14);
 
-					for (int SampleRateLoop = 0; SampleRateLoop < 16; SampleRateLoop++)
+					for (int i = 0; i < 16; i++)
 					{
-						ADPCMFile.ChannelLeft.APDCM_Info[SampleRateLoop] = (short)mem.ReadIntBE(ref buffer, 0x3C + (uint)SampleRateLoop * 2);
+						ADPCMFile.ChannelLeft.Coefficients[i] = (short)mem.ReadIntBE(ref buffer, 0x3C + (uint)i * 2);
 					}
 
 					ADPCMFile.ChannelLeft.InputFileReadOffset = 0xE0;
 					if (ADPCMFile.NbOfChannels == 2)
 					{
-						for (int SampleRateLoop = 0; SampleRateLoop < 16; SampleRateLoop++)
+						for (int i = 0; i < 16; i++)
 						{
-							ADPCMFile.ChannelRight.APDCM_Info[SampleRateLoop] = (short)mem.ReadIntBE(ref buffer, 0x9C + (uint)SampleRateLoop * 2);
+							ADPCMFile.ChannelRight.Coefficients[i] = (short)mem.ReadIntBE(ref buffer, 0x9C + (uint)i * 2);
 						}
 						ADPCMFile.Interleave = 0x00000800;
 						ADPCMFile.ChannelRight.InputFileReadOffset = 0x8E0;
@@ -369,13 +369,13 @@ namespace TestPlayer {
 					ADPCMFile.NbOfChannels = 2;
 					ADPCMFile.TotalSamples = (uint)(((ADPCMFile.ChannelLeft.FileBinaryReader.BaseStream.Length - 0x60) / 8) * 14);
 					ADPCMFile.SampleRate = (int)mem.ReadLongBE(ref buffer, 0x4);
-					for (int SampleRateLoop = 0; SampleRateLoop < 16; SampleRateLoop++)
+					for (int i = 0; i < 16; i++)
 					{
-						ADPCMFile.ChannelLeft.APDCM_Info[SampleRateLoop] = (short)mem.ReadIntBE(ref buffer, 0x90 + (uint)SampleRateLoop * 2);
+						ADPCMFile.ChannelLeft.Coefficients[i] = (short)mem.ReadIntBE(ref buffer, 0x90 + (uint)i * 2);
 					}
-					for (int SampleRateLoop = 0; SampleRateLoop < 16; SampleRateLoop++)
+					for (int i = 0; i < 16; i++)
 					{
-						ADPCMFile.ChannelRight.APDCM_Info[SampleRateLoop] = (short)mem.ReadIntBE(ref buffer, 0xD0 + (uint)SampleRateLoop * 2);
+						ADPCMFile.ChannelRight.Coefficients[i] = (short)mem.ReadIntBE(ref buffer, 0xD0 + (uint)i * 2);
 					}
 					ADPCMFile.Interleave = 0x00000100;
 					ADPCMFile.ChannelLeft.InputFileReadOffset = 0x00000800;
@@ -388,13 +388,13 @@ namespace TestPlayer {
 					ADPCMFile.NbOfChannels = 2;
 					ADPCMFile.TotalSamples = (uint)(((ADPCMFile.ChannelLeft.FileBinaryReader.BaseStream.Length - 0x60) / 8) * 14);
 					ADPCMFile.SampleRate = (int)mem.ReadLongBE(ref buffer, 0x8);
-					for (int SampleRateLoop = 0; SampleRateLoop < 16; SampleRateLoop++)
+					for (int i = 0; i < 16; i++)
 					{
-						ADPCMFile.ChannelLeft.APDCM_Info[SampleRateLoop] = (short)mem.ReadIntBE(ref buffer, 0x1C + (uint)SampleRateLoop * 2);
+						ADPCMFile.ChannelLeft.Coefficients[i] = (short)mem.ReadIntBE(ref buffer, 0x1C + (uint)i * 2);
 					}
-					for (int SampleRateLoop = 0; SampleRateLoop < 16; SampleRateLoop++)
+					for (int i = 0; i < 16; i++)
 					{
-						ADPCMFile.ChannelRight.APDCM_Info[SampleRateLoop] = (short)mem.ReadIntBE(ref buffer, 0x7C + (uint)SampleRateLoop * 2);
+						ADPCMFile.ChannelRight.Coefficients[i] = (short)mem.ReadIntBE(ref buffer, 0x7C + (uint)i * 2);
 					}
 					ADPCMFile.PlayContinuous = true;
 					ADPCMFile.ChannelLeft.InputFileReadOffset = 0xC0;
@@ -407,13 +407,13 @@ namespace TestPlayer {
 					ADPCMFile.NbOfChannels = 2;
 					ADPCMFile.TotalSamples = (uint)(((ADPCMFile.ChannelLeft.FileBinaryReader.BaseStream.Length - 0x60) / 8) * 14);
 					ADPCMFile.SampleRate = (int)mem.ReadLongBE(ref buffer, 0x8);
-					for (int SampleRateLoop = 0; SampleRateLoop < 16; SampleRateLoop++)
+					for (int i = 0; i < 16; i++)
 					{
-						ADPCMFile.ChannelLeft.APDCM_Info[SampleRateLoop] = (short)mem.ReadIntBE(ref buffer, 0x1C + (uint)SampleRateLoop * 2);
+						ADPCMFile.ChannelLeft.Coefficients[i] = (short)mem.ReadIntBE(ref buffer, 0x1C + (uint)i * 2);
 					}
-					for (int SampleRateLoop = 0; SampleRateLoop < 16; SampleRateLoop++)
+					for (int i = 0; i < 16; i++)
 					{
-						ADPCMFile.ChannelRight.APDCM_Info[SampleRateLoop] = (short)mem.ReadIntBE(ref buffer, 0x7C + (uint)SampleRateLoop * 2);
+						ADPCMFile.ChannelRight.Coefficients[i] = (short)mem.ReadIntBE(ref buffer, 0x7C + (uint)i * 2);
 					}
 					if (buffer[0x4A] == 0xFF)
 					{
@@ -439,7 +439,7 @@ namespace TestPlayer {
 					ADPCMFile.LoopEnd = mem.ReadLongBE(ref buffer, 0x14);
 					for (int i = 0; i < 16; i++)
 					{
-						ADPCMFile.ChannelLeft.APDCM_Info[i] = (short)mem.ReadIntBE(ref buffer, 0x1C + (uint)i * 2);
+						ADPCMFile.ChannelLeft.Coefficients[i] = (short)mem.ReadIntBE(ref buffer, 0x1C + (uint)i * 2);
 					}
 					ADPCMFile.ChannelLeft.InputFileReadOffset = 0x60;
 					if (ADPCMFile.ChannelRight.FileBinaryReader != null)
@@ -448,9 +448,9 @@ namespace TestPlayer {
 						{
 							ADPCMFile.ChannelRight.FileBinaryReader.BaseStream.Position = 0;
 							ADPCMFile.ChannelRight.FileBinaryReader.Read(buffer, 0x00, 0x3C);
-							for (int SampleRateLoop = 0; SampleRateLoop < 16; SampleRateLoop++)
+							for (int i = 0; i < 16; i++)
 							{
-								ADPCMFile.ChannelRight.APDCM_Info[SampleRateLoop] = (short)mem.ReadIntBE(ref buffer, 0x1C + (uint)SampleRateLoop * 2);
+								ADPCMFile.ChannelRight.Coefficients[i] = (short)mem.ReadIntBE(ref buffer, 0x1C + (uint)i * 2);
 							}
 							ADPCMFile.ChannelRight.InputFileReadOffset = 0x60;
 						}

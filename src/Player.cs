@@ -326,8 +326,8 @@ namespace TestPlayer
 			MemoryReader memory = new MemoryReader();
 			for (uint i = 0; i < 16; i++)
 			{
-				file.ChannelLeft.APDCM_Info[i] = (short)memory.ReadIntBE(ref header, left + i * 2);
-				file.ChannelRight.APDCM_Info[i] = (short)memory.ReadIntBE(ref header, right + i * 2);
+				file.ChannelLeft.Coefficients[i] = (short)memory.ReadIntBE(ref header, left + i * 2);
+				file.ChannelRight.Coefficients[i] = (short)memory.ReadIntBE(ref header, right + i * 2);
 			}
 		}
 
