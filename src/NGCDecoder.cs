@@ -37,7 +37,7 @@ namespace TestPlayer {
 			}
 
 			//Correctly scale sample for output
-			tOut += ONE_BLOCK_SIZE;
+			tOut += 32;
 			tOut >>= 6;
 
 			//Check for clamping
@@ -47,10 +47,7 @@ namespace TestPlayer {
 				tOut = -2097152;
 
 			// Convert sample to 16 bit
-			var Top = (short)(bits << 12);
-			var Top2 = Top >> (q & 0xF);
-			var Top3 = Top2 << 6;
-			int Sample = Top3 + tOut;
+			int Sample = ((short)(bits << 12) >> (q & 0xF) << 6) + tOut;
 
 			CurrentChannel.PreviousSampleShort = CurrentChannel.CurrentSampleShort;
 			CurrentChannel.CurrentSampleShort = Sample;
@@ -76,13 +73,13 @@ namespace TestPlayer {
 			{
 				// Left Channel
 				ADPCMFile.ChannelLeft.ChannelBuffer[ADPCMFile.ChannelLeft.OutputBufferWriteOffset++] =
-					ADPDecodeSample((int)(buffer[4 + SampleLoop + SampleOffset] & 0x0f), (int)buffer[SampleOffset], ref ADPCMFile.ChannelLeft);
+					ADPDecodeSample(buffer[4 + SampleLoop + SampleOffset] & 0x0f, buffer[SampleOffset], ref ADPCMFile.ChannelLeft);
 
 				// Right Channel
 				ADPCMFile.ChannelRight.ChannelBuffer[ADPCMFile.ChannelRight.OutputBufferWriteOffset++] =
-					ADPDecodeSample((int)buffer[4 + SampleLoop + SampleOffset] >> 4, (int)buffer[SampleOffset + 1], ref ADPCMFile.ChannelRight);
+					ADPDecodeSample(buffer[4 + SampleLoop + SampleOffset] >> 4, buffer[SampleOffset + 1], ref ADPCMFile.ChannelRight);
 			}
-			ADPCMFile.ChannelLeft.InputBufferReadOffset += 32;
+			ADPCMFile.ChannelLeft.InputBufferReadOffset += ONE_BLOCK_SIZE;
 		}
 
 		private uint DSPdecodebuffer(byte[] buffer, ref ADPCMChannel CurrentChannel)
@@ -90,20 +87,15 @@ namespace TestPlayer {
 			int outsampl;
 			short[] sampleGroup = new short[14];
 			int CoefTableIndex;
-			short byN;
 			short power;
-			uint scrappy = 0;
 
-			byN = (short)(buffer[0 + scrappy] & 0xFF);
-			power = (short)(1 << ((byN & 0xFF) & 0xF));
-			CoefTableIndex = ((byN & 0xFF) & 0xF0) >> 4;
+			power = (short)(1 << (buffer[0] & 0xF));
+			CoefTableIndex = buffer[0] >> 4;
 
 			for (int SampleLoop = 0; SampleLoop < 14; SampleLoop += 2)
 			{
-				byN = (short)(((buffer[SampleLoop / 2 + 1 + scrappy] & 0xFF) & 0xF0) >> 4);
-				sampleGroup[SampleLoop] = byN;
-				byN = (short)(buffer[SampleLoop / 2 + 1 + scrappy] & 0xFF & 0x0F);
-				sampleGroup[SampleLoop + 1] = byN;
+				sampleGroup[SampleLoop] = (short)(buffer[SampleLoop / 2 + 1] >> 4);
+				sampleGroup[SampleLoop + 1] = (short)(buffer[SampleLoop / 2 + 1] & 0x0F);
 			}
 			for (int SampleLoop = 0; SampleLoop < 14; SampleLoop++)
 			{
@@ -115,8 +107,7 @@ namespace TestPlayer {
 
 			for (int SampleLoop = 0; SampleLoop < 14; SampleLoop++)
 			{
-				long x = power * (int)sampleGroup[SampleLoop];
-				unchecked { outsampl = (int)x; }
+				outsampl = power * sampleGroup[SampleLoop];
 				outsampl <<= 11;
 
 				outsampl += CurrentChannel.Coefficients[CoefTableIndex * 2 + 0] * CurrentChannel.PreviousSampleShort;
@@ -171,7 +162,7 @@ namespace TestPlayer {
 				}
 
 				// Read CH0 Buffer 8 bytes from audio file
-				ADPCMFile.ChannelLeft.FileBinaryReader.BaseStream.Position = (long)ADPCMFile.ChannelLeft.InputFileReadOffset;
+				ADPCMFile.ChannelLeft.FileBinaryReader.BaseStream.Position = ADPCMFile.ChannelLeft.InputFileReadOffset;
 				ADPCMFile.ChannelLeft.FileBinaryReader.Read(buffer, 0, 8);
 
 				ADPCMFile.NbSamplesPlayed += DSPdecodebuffer(buffer, ref ADPCMFile.ChannelLeft);
@@ -192,7 +183,7 @@ namespace TestPlayer {
 					}
 
 					// Read CH1 Buffer 8 bytes from audio file
-					ADPCMFile.ChannelRight.FileBinaryReader.BaseStream.Position = (long)ADPCMFile.ChannelRight.InputFileReadOffset;
+					ADPCMFile.ChannelRight.FileBinaryReader.BaseStream.Position = ADPCMFile.ChannelRight.InputFileReadOffset;
 					ADPCMFile.ChannelRight.FileBinaryReader.Read(buffer, 0, 8);
 
 					ADPCMFile.NbSamplesPlayed += DSPdecodebuffer(buffer, ref ADPCMFile.ChannelRight);
@@ -215,7 +206,7 @@ namespace TestPlayer {
 			}
 
 			int BlockTotalSize = (int)((ADPCMFile.BufferLength / ONE_BLOCK_SIZE) * SAMPLES_PER_BLOCK);
-			BlockTotalSize = (int)(BlockTotalSize / 4);	// Make reading less
+			BlockTotalSize = BlockTotalSize / 4;	// Make reading less
 			BlockTotalSize -= (BlockTotalSize % ONE_BLOCK_SIZE);
 			byte[] buffer = new byte[BlockTotalSize];
 
@@ -227,7 +218,7 @@ namespace TestPlayer {
 
 			// Start decoding Yamaha data
 			// Read Yamaha Buffer
-			ADPCMFile.ChannelLeft.FileBinaryReader.BaseStream.Position = (long)ADPCMFile.ChannelLeft.InputFileReadOffset;
+			ADPCMFile.ChannelLeft.FileBinaryReader.BaseStream.Position = ADPCMFile.ChannelLeft.InputFileReadOffset;
 			if (BlockTotalSize > ADPCMFile.FileLength - ADPCMFile.ChannelLeft.FileBinaryReader.BaseStream.Position)
 				BlockTotalSize = (int)(ADPCMFile.FileLength - ADPCMFile.ChannelLeft.FileBinaryReader.BaseStream.Position);
 			ADPCMFile.ChannelLeft.FileBinaryReader.Read(buffer, 0, BlockTotalSize);
@@ -266,7 +257,7 @@ namespace TestPlayer {
 				ADPCMFile.NbOfChannels = 1;
 				ADPCMFile.TotalSamples = (uint)(((ADPCMFile.ChannelLeft.FileBinaryReader.BaseStream.Length - 0x60) / 8) * 14);
 				ADPCMFile.SampleRate = (int)mem.ReadLongBE(ref buffer, 0x8);
-				ADPCMFile.CanLoop = mem.ReadIntBE(ref buffer, 0xC) != 0 ? true : false;
+				ADPCMFile.CanLoop = mem.ReadIntBE(ref buffer, 0xC) != 0;
 				ADPCMFile.LoopStart = mem.ReadLongBE(ref buffer, 0x10);
 				ADPCMFile.LoopEnd = mem.ReadLongBE(ref buffer, 0x14);
 				for (int i = 0; i < 16; i++)
@@ -341,7 +332,7 @@ namespace TestPlayer {
 
 					ADPCMFile.TotalSamples = (uint)(((ADPCMFile.ChannelLeft.FileBinaryReader.BaseStream.Length - 0xE0) / 8) * 14);
 					ADPCMFile.SampleRate = (int)mem.ReadLongBE(ref buffer, 0x28);
-					ADPCMFile.CanLoop = mem.ReadIntBE(ref buffer, 0xC) != 0 ? true : false;
+					ADPCMFile.CanLoop = mem.ReadIntBE(ref buffer, 0xC) != 0;
 					ADPCMFile.LoopStart = mem.ReadLongBE(ref buffer, 0x10);
 					ADPCMFile.LoopEnd = mem.ReadLongBE(ref buffer, 0x14);
 
@@ -434,7 +425,7 @@ namespace TestPlayer {
 					ADPCMFile.NbOfChannels = ADPCMFile.ChannelLeft.FileBinaryReader != ADPCMFile.ChannelRight.FileBinaryReader ? 2u : 1u;
 					ADPCMFile.TotalSamples = (uint)(((ADPCMFile.ChannelLeft.FileBinaryReader.BaseStream.Length - 0x60) / 8) * 14);
 					ADPCMFile.SampleRate = (int)mem.ReadLongBE(ref buffer, 0x8);
-					ADPCMFile.CanLoop = mem.ReadIntBE(ref buffer, 0xC) != 0 ? true : false;
+					ADPCMFile.CanLoop = mem.ReadIntBE(ref buffer, 0xC) != 0;
 					ADPCMFile.LoopStart = mem.ReadLongBE(ref buffer, 0x10);
 					ADPCMFile.LoopEnd = mem.ReadLongBE(ref buffer, 0x14);
 					for (int i = 0; i < 16; i++)
@@ -477,7 +468,7 @@ namespace TestPlayer {
 			ADPCMFile.ADPCMType = ADPCMFile.ADPCM_TYPE.NGC_ADP;
 			ADPCMFile.NbOfChannels = 2;
 			ADPCMFile.SampleRate = 48000;										// No way to get that from Yamaha file
-			ADPCMFile.TotalSamples = (ADPCMFile.FileLength / 32) * 56;
+			ADPCMFile.TotalSamples = (ADPCMFile.FileLength / ONE_BLOCK_SIZE) * 56;
 			ADPCMFile.ChannelLeft.InputFileReadOffset = 0;
 			ADPCMFile.Interleave = 16;
 			ADPCMFile.CanLoop = false;
