@@ -85,14 +85,14 @@ namespace TestPlayer
 
 		private uint ReadBytes(byte[] InputBuffer, ref Int32 BufferOffset, Int32 bCount)
 		{
-			uint Index = 0;
+			uint Value = 0;
 
 			for (int i = 0; i < bCount; i++)
 			{
-				Index = Index << 8;
-				Index += InputBuffer[BufferOffset++];
+				Value = Value << 8;
+				Value += InputBuffer[BufferOffset++];
 			}
-			return Index;
+			return Value;
 
 		}
 		private Int16 get16bit (byte[] InputBuffer, ref uint Offset)
@@ -352,14 +352,13 @@ namespace TestPlayer
 		private int Format = -1;
 		public int fillBufferEAXA (ADPCMFile ADPCMFile)
 		{
-			int BytesPlayed = 0;
 			Int32 SCDlsize = 0;
 			uint LeftSCHlsize = 0, RightSCHlsize = 0;
 			byte[] pBuffer;
 			byte[] lebuff = new byte[4];
 			uint off = 2;
-			char[] chartmp = new char[4];
-			uint flagtmp, difference = 0;
+			char[] Tag;
+			uint ChunkStart;
 
 			if (GotMPF && m_SongID >= Songs.Length) // zero padded !
 				return 0;
@@ -369,11 +368,11 @@ namespace TestPlayer
 			ADPCMFile.ChannelLeft.FileBinaryReader.BaseStream.Position = ADPCMFile.ChannelLeft.InputFileReadOffset;
 			do
 			{
-				flagtmp = (uint)ADPCMFile.ChannelLeft.FileBinaryReader.BaseStream.Position;
-				chartmp = ADPCMFile.ChannelLeft.FileBinaryReader.ReadChars(4);
-				if (chartmp.Length < 4)
+				ChunkStart = (uint)ADPCMFile.ChannelLeft.FileBinaryReader.BaseStream.Position;
+				Tag = ADPCMFile.ChannelLeft.FileBinaryReader.ReadChars(4);
+				if (Tag.Length < 4)
 					return 0;
-				if (chartmp[0] == 'S' && chartmp[1] == 'C' && chartmp[2] == 'D' && chartmp[3] == 'l')
+				if (Tag[0] == 'S' && Tag[1] == 'C' && Tag[2] == 'D' && Tag[3] == 'l')
 				{
 
 					ADPCMFile.ChannelLeft.InputBufferReadOffset = 0;
@@ -393,11 +392,9 @@ namespace TestPlayer
 					}
 					if (LeftSCHlsize * 2 + ADPCMFile.ChannelLeft.OutputBufferWriteOffset > ADPCMFile.BufferLength / 2 / ADPCMFile.NbOfChannels)
 					{
-						ADPCMFile.ChannelLeft.InputFileReadOffset = flagtmp;
+						ADPCMFile.ChannelLeft.InputFileReadOffset = ChunkStart;
 						return (int)ADPCMFile.ChannelLeft.OutputBufferWriteOffset * 2 * (int)ADPCMFile.NbOfChannels;
 					}
-
-					difference += LeftSCHlsize * 2 * ADPCMFile.NbOfChannels;
 
 					if (ADPCMFile.NbOfChannels == 1)
 					{
@@ -458,11 +455,11 @@ namespace TestPlayer
 					}
 
 				}
-				else if (chartmp[0] == 'S' && chartmp[1] == 'C' && chartmp[2] == 'E' && chartmp[3] == 'l')
+				else if (Tag[0] == 'S' && Tag[1] == 'C' && Tag[2] == 'E' && Tag[3] == 'l')
 				{
 					if (!ADPCMFile.PlayContinuous)
 					{
-						ADPCMFile.ChannelLeft.InputFileReadOffset = flagtmp;
+						ADPCMFile.ChannelLeft.InputFileReadOffset = ChunkStart;
 						return (int)ADPCMFile.ChannelLeft.OutputBufferWriteOffset * 2 * (int)ADPCMFile.NbOfChannels;
 					}
 
@@ -486,7 +483,7 @@ namespace TestPlayer
 						}
 					}
 					// seek it, then...
-					if (ADPCMFile.ChannelLeft.FileBinaryReader.BaseStream.Position != (Int64)ADPCMFile.ContainerFileLength)
+					if (ADPCMFile.ChannelLeft.FileBinaryReader.BaseStream.Position != ADPCMFile.ContainerFileLength)
 					{
 						byte[] Tmp = new byte[8192];
 						bool bStopSearch = false;
@@ -516,8 +513,7 @@ namespace TestPlayer
 			} while (ADPCMFile.ChannelLeft.OutputBufferWriteOffset < (ADPCMFile.BufferLength / 2 / ADPCMFile.NbOfChannels));
 			ADPCMFile.ChannelLeft.InputFileReadOffset = (uint)ADPCMFile.ChannelLeft.FileBinaryReader.BaseStream.Position;
 
-			BytesPlayed = (int)ADPCMFile.ChannelLeft.OutputBufferWriteOffset * 2 * (int)ADPCMFile.NbOfChannels;
-			return BytesPlayed;
+			return (int)ADPCMFile.ChannelLeft.OutputBufferWriteOffset * 2 * (int)ADPCMFile.NbOfChannels;
 		}
 		public void InitEAXA (ref ADPCMFile ADPCMFile)
 		{
@@ -589,24 +585,24 @@ namespace TestPlayer
 		public void ReadMPF(string sFullPath, string musPath, BinaryReader musFile, FileFound filefound, UpdateProgress updateprogress)
 		{
 
-			MemoryReader CurrentDataBitstreamMuxFile = new MemoryReader();
+			MemoryReader mem = new MemoryReader();
 			Stream fs = new FileStream(sFullPath, FileMode.Open, FileAccess.Read);
 			BinaryReader MPF = new BinaryReader(fs);
 			uint Ltemp = 0;
-			uint LsectionStart = 0;
+			uint LsectionCount = 0;
 			uint LsongIndex = 0;
 			uint LASFIndexOffset = 0;
 			uint LmapIndexOffset = 0;
 			uint LimapIndexOffset = 0;
 			uint Lc = 0;
-			uint Bytestoread = 0;
+			uint SectionCount = 0;
 			int WVersion = 0;
 			bool IsBigEndian = false;
-			byte[] tmpByte = new byte[fs.Length];
-			MPF.Read(tmpByte, 0, (int)fs.Length);
-			if (CurrentDataBitstreamMuxFile.ReadLong(ref tmpByte, 0) == 0x50464478)
+			byte[] mpfData = new byte[fs.Length];
+			MPF.Read(mpfData, 0, (int)fs.Length);
+			if (mem.ReadLong(ref mpfData, 0) == 0x50464478)
 				IsBigEndian = false;
-			else if (CurrentDataBitstreamMuxFile.ReadLong(ref tmpByte, 0) == 0x78444650)
+			else if (mem.ReadLong(ref mpfData, 0) == 0x78444650)
 				IsBigEndian = true;
 			else
 			{
@@ -615,20 +611,19 @@ namespace TestPlayer
 				return;
 			}
 
-			WVersion = tmpByte[4];
+			WVersion = mpfData[4];
 			if (IsBigEndian)
-				numNoIMapRecords = CurrentDataBitstreamMuxFile.ReadIntBE(ref tmpByte, 18);
+				numNoIMapRecords = mem.ReadIntBE(ref mpfData, 18);
 			else
-				numNoIMapRecords = CurrentDataBitstreamMuxFile.ReadInt(ref tmpByte, 18);
+				numNoIMapRecords = mem.ReadInt(ref mpfData, 18);
 
 			numIMapRecords = 0;
 			if (WVersion == 5)
 			{
-				LsongIndex = CurrentDataBitstreamMuxFile.ReadLong(ref tmpByte, 20);
-				LmapIndexOffset = CurrentDataBitstreamMuxFile.ReadLong(ref tmpByte, 24);
-				LimapIndexOffset = CurrentDataBitstreamMuxFile.ReadLong(ref tmpByte, 28);
-				_ = CurrentDataBitstreamMuxFile.ReadLong(ref tmpByte, 32);
-				LASFIndexOffset = CurrentDataBitstreamMuxFile.ReadLong(ref tmpByte, 52);
+				LsongIndex = mem.ReadLong(ref mpfData, 20);
+				LmapIndexOffset = mem.ReadLong(ref mpfData, 24);
+				LimapIndexOffset = mem.ReadLong(ref mpfData, 28);
+				LASFIndexOffset = mem.ReadLong(ref mpfData, 52);
 			}
 			else if (WVersion == 3 || WVersion == 4)
 			{
@@ -638,15 +633,15 @@ namespace TestPlayer
 					LsongIndex = 32;
 				LmapIndexOffset = numNoIMapRecords * 2 + LsongIndex;
 				if (IsBigEndian)
-					LASFIndexOffset = CurrentDataBitstreamMuxFile.ReadIntBE(ref tmpByte, LmapIndexOffset - 2) * 4 + 16;
+					LASFIndexOffset = mem.ReadIntBE(ref mpfData, LmapIndexOffset - 2) * 4 + 16;
 				else
-					LASFIndexOffset = CurrentDataBitstreamMuxFile.ReadInt(ref tmpByte, LmapIndexOffset - 2) * 4 + 16;
+					LASFIndexOffset = mem.ReadInt(ref mpfData, LmapIndexOffset - 2) * 4 + 16;
 				if (LmapIndexOffset % 4 != 0)
 					LmapIndexOffset += 2;
 				do
 				{
 					LASFIndexOffset += 4;
-				} while (CurrentDataBitstreamMuxFile.ReadLong(ref tmpByte, LASFIndexOffset) != 0); // 4 bytes alignment
+				} while (mem.ReadLong(ref mpfData, LASFIndexOffset) != 0); // 4 bytes alignment
 			}
 			//parse map indexes...
 
@@ -655,17 +650,17 @@ namespace TestPlayer
 			for (Ltemp = 0; Ltemp < numNoIMapRecords; Ltemp++)
 			{
 				if (IsBigEndian)
-					MapOffset[Ltemp] = CurrentDataBitstreamMuxFile.ReadIntBE(ref tmpByte, LsongIndex + Ltemp * 2);
+					MapOffset[Ltemp] = mem.ReadIntBE(ref mpfData, LsongIndex + Ltemp * 2);
 				else
-					MapOffset[Ltemp] = CurrentDataBitstreamMuxFile.ReadInt(ref tmpByte, LsongIndex + Ltemp * 2);
+					MapOffset[Ltemp] = mem.ReadInt(ref mpfData, LsongIndex + Ltemp * 2);
 			}
 
 			for (Ltemp = numNoIMapRecords, Lc = 0; Ltemp < numNoIMapRecords + numIMapRecords; Ltemp++, Lc++)
 			{
 				if (IsBigEndian)
-					MapOffset[Ltemp] = CurrentDataBitstreamMuxFile.ReadIntBE(ref tmpByte, LimapIndexOffset + Lc * 2);
+					MapOffset[Ltemp] = mem.ReadIntBE(ref mpfData, LimapIndexOffset + Lc * 2);
 				else
-					MapOffset[Ltemp] = CurrentDataBitstreamMuxFile.ReadInt(ref tmpByte, LimapIndexOffset + Lc * 2);
+					MapOffset[Ltemp] = mem.ReadInt(ref mpfData, LimapIndexOffset + Lc * 2);
 			}
 
 			/*                     PARSE MAP RECORDS                            */
@@ -679,12 +674,12 @@ namespace TestPlayer
 					{
 						Lc = MapOffset[i] << 2;
 
-						if ((CurrentDataBitstreamMuxFile.HINIBBLE(tmpByte[Lc + 5]) == 0) && (!(CurrentDataBitstreamMuxFile.HINIBBLE(tmpByte[Lc + 6]) != 0 && IsBigEndian != false)))
+						if ((mem.HINIBBLE(mpfData[Lc + 5]) == 0) && (!(mem.HINIBBLE(mpfData[Lc + 6]) != 0 && IsBigEndian != false)))
 						{
 							if (IsBigEndian)
-								MapDef[i].MapNumberOfRecords = tmpByte[Lc + 12];
+								MapDef[i].MapNumberOfRecords = mpfData[Lc + 12];
 							else
-								MapDef[i].MapNumberOfRecords = tmpByte[Lc + 11];
+								MapDef[i].MapNumberOfRecords = mpfData[Lc + 11];
 							if (MapDef[i].MapNumberOfRecords == 0)
 								MapDef[i].MapRecords = new uint[1];
 							else
@@ -693,18 +688,18 @@ namespace TestPlayer
 							for (Ltemp = 0; Ltemp < MapDef[i].MapNumberOfRecords; Ltemp++)
 							{
 								if (IsBigEndian)
-									MapDef[i].MapRecords[Ltemp] = CurrentDataBitstreamMuxFile.ReadIntBE(ref tmpByte, Lc + 14 + Ltemp * 4);
+									MapDef[i].MapRecords[Ltemp] = mem.ReadIntBE(ref mpfData, Lc + 14 + Ltemp * 4);
 								else
-									MapDef[i].MapRecords[Ltemp] = CurrentDataBitstreamMuxFile.ReadInt(ref tmpByte, Lc + 14 + Ltemp * 4);
+									MapDef[i].MapRecords[Ltemp] = mem.ReadInt(ref mpfData, Lc + 14 + Ltemp * 4);
 							}
 
 						}
 						else
 						{
 							if (IsBigEndian)
-								MapDef[i].MapNumberOfRecords = CurrentDataBitstreamMuxFile.HINIBBLE(tmpByte[Lc + 7]);
+								MapDef[i].MapNumberOfRecords = mem.HINIBBLE(mpfData[Lc + 7]);
 							else
-								MapDef[i].MapNumberOfRecords = CurrentDataBitstreamMuxFile.HINIBBLE(tmpByte[Lc + 5]);
+								MapDef[i].MapNumberOfRecords = mem.HINIBBLE(mpfData[Lc + 5]);
 							if (MapDef[i].MapNumberOfRecords == 0)
 								MapDef[i].MapRecords = new uint[1];
 							else
@@ -713,19 +708,19 @@ namespace TestPlayer
 							for (Ltemp = 0; Ltemp < MapDef[i].MapNumberOfRecords; Ltemp++)
 							{
 								if (IsBigEndian)
-									MapDef[i].MapRecords[Ltemp] = CurrentDataBitstreamMuxFile.ReadIntBE(ref tmpByte, Lc + 18 + Ltemp * 4);
+									MapDef[i].MapRecords[Ltemp] = mem.ReadIntBE(ref mpfData, Lc + 18 + Ltemp * 4);
 								else
-									MapDef[i].MapRecords[Ltemp] = CurrentDataBitstreamMuxFile.ReadInt(ref tmpByte, Lc + 18 + Ltemp * 4);
+									MapDef[i].MapRecords[Ltemp] = mem.ReadInt(ref mpfData, Lc + 18 + Ltemp * 4);
 							}
 						}
 
 						if (IsBigEndian)
-							MapDef[i].MapSoundIndex = CurrentDataBitstreamMuxFile.ReadIntBE(ref tmpByte, Lc);
+							MapDef[i].MapSoundIndex = mem.ReadIntBE(ref mpfData, Lc);
 						else
-							MapDef[i].MapSoundIndex = CurrentDataBitstreamMuxFile.ReadInt(ref tmpByte, Lc);
+							MapDef[i].MapSoundIndex = mem.ReadInt(ref mpfData, Lc);
 						MapDef[i].MapCurrentRecord = 0;
-						if (MapDef[i].MapSoundIndex < 0xF000 && MapDef[i].MapSoundIndex > LsectionStart)
-							LsectionStart = MapDef[i].MapSoundIndex;
+						if (MapDef[i].MapSoundIndex < 0xF000 && MapDef[i].MapSoundIndex > LsectionCount)
+							LsectionCount = MapDef[i].MapSoundIndex;
 					}
 				}
 				catch (Exception ex)
@@ -733,37 +728,37 @@ namespace TestPlayer
 					MessageBox.Show(ex.Message);
 				}
 				/*                      PARSE ASF INDEX                             */
-				ASFOffset = new uint[LsectionStart];
+				ASFOffset = new uint[LsectionCount];
 				if (WVersion == 5)
 				{
-					for (int i = 0; i < LsectionStart; i++)
+					for (int i = 0; i < LsectionCount; i++)
 					{
 						if (IsBigEndian)
-							ASFOffset[i] = CurrentDataBitstreamMuxFile.ReadLongBE(ref tmpByte, (uint)(LASFIndexOffset + i * 8)) * 128;
+							ASFOffset[i] = mem.ReadLongBE(ref mpfData, (uint)(LASFIndexOffset + i * 8)) * 128;
 						else
-							ASFOffset[i] = CurrentDataBitstreamMuxFile.ReadLong(ref tmpByte, (uint)(LASFIndexOffset + i * 8)) * 128;
+							ASFOffset[i] = mem.ReadLong(ref mpfData, (uint)(LASFIndexOffset + i * 8)) * 128;
 					}
 				}
 				else if (WVersion == 3)
 				{
-					for (int i = 0; i < LsectionStart; i++)
+					for (int i = 0; i < LsectionCount; i++)
 					{
 						if (IsBigEndian)
-							ASFOffset[i] = CurrentDataBitstreamMuxFile.ReadLongBE(ref tmpByte, (uint)(LASFIndexOffset + i * 8)) * 4;
+							ASFOffset[i] = mem.ReadLongBE(ref mpfData, (uint)(LASFIndexOffset + i * 8)) * 4;
 						else
-							ASFOffset[i] = CurrentDataBitstreamMuxFile.ReadLong(ref tmpByte, (uint)(LASFIndexOffset + i * 8)) * 4;
+							ASFOffset[i] = mem.ReadLong(ref mpfData, (uint)(LASFIndexOffset + i * 8)) * 4;
 
 					}
 				}
 				else if (WVersion == 4)
 				{
-					LASFIndexOffset = (uint)(fs.Length - LsectionStart * 8);
-					for (int i = 0; i < LsectionStart; i++)
+					LASFIndexOffset = (uint)(fs.Length - LsectionCount * 8);
+					for (int i = 0; i < LsectionCount; i++)
 					{
 						if (IsBigEndian)
-							ASFOffset[i] = CurrentDataBitstreamMuxFile.ReadLongBE(ref tmpByte, (uint)(LASFIndexOffset + i * 8)) * 128;
+							ASFOffset[i] = mem.ReadLongBE(ref mpfData, (uint)(LASFIndexOffset + i * 8)) * 128;
 						else
-							ASFOffset[i] = CurrentDataBitstreamMuxFile.ReadLong(ref tmpByte, (uint)(LASFIndexOffset + i * 8)) * 128;
+							ASFOffset[i] = mem.ReadLong(ref mpfData, (uint)(LASFIndexOffset + i * 8)) * 128;
 					}
 				}
 				uint myloop = 0;
@@ -783,14 +778,14 @@ namespace TestPlayer
 				{
 					try
 					{
-						Bytestoread = 0;
+						SectionCount = 0;
 						Songs[ii].SongID = ii;
 						Songs[ii].BeginIndex = myloop;
 						do
 						{
-							if (MapDef[myloop].MapSoundIndex != (uint)0xFFFD)
+							if (MapDef[myloop].MapSoundIndex != 0xFFFD)
 							{
-								Bytestoread++;
+								SectionCount++;
 								if (MapDef[myloop].MapNumberOfRecords != 0)
 								{
 									if (MapDef[myloop].MapCurrentRecord < MapDef[myloop].MapNumberOfRecords)
@@ -803,20 +798,20 @@ namespace TestPlayer
 							}
 							else
 								myloop++;
-						} while (MapDef[myloop].MapSoundIndex != (uint)0xFFFF && myloop != Songs[ii].BeginIndex);
+						} while (MapDef[myloop].MapSoundIndex != 0xFFFF && myloop != Songs[ii].BeginIndex);
 						tmploop = myloop; // Required to jump to the next Map table (if any...)
 
 						for (int i = 0; i < MapDef.Length; i++)
 							MapDef[i].MapCurrentRecord = 0;
 						//count finished
 						myloop = Songs[ii].BeginIndex;
-						Songs[ii].SongOffset = new uint[Bytestoread];
+						Songs[ii].SongOffset = new uint[SectionCount];
 						Songs[ii].CurrentIndex = 0;
-						Bytestoread = 0;
+						SectionCount = 0;
 						do
 						{
 							tmploop = myloop;
-							if (MapDef[myloop].MapSoundIndex != (uint)0xFFFD)
+							if (MapDef[myloop].MapSoundIndex != 0xFFFD)
 							{
 								if (MapDef[myloop].MapNumberOfRecords != 0)
 								{
@@ -829,15 +824,15 @@ namespace TestPlayer
 								}
 								do
 								{
-									if (MapDef[myloop].MapSoundIndex == (uint)0xFFFD)
+									if (MapDef[myloop].MapSoundIndex == 0xFFFD)
 										myloop++;
-								} while (MapDef[myloop].MapSoundIndex == (uint)0xFFFD); // This is to fix Tiesto - Club Life 3 weird (old) MPF
-								Songs[ii].SongOffset[Bytestoread++] = (MapDef[myloop].MapSoundIndex - 1);
+								} while (MapDef[myloop].MapSoundIndex == 0xFFFD); // This is to fix Tiesto - Club Life 3 weird (old) MPF
+								Songs[ii].SongOffset[SectionCount++] = (MapDef[myloop].MapSoundIndex - 1);
 							}
 							else
 								myloop++;
 						} while (MapDef[myloop].MapSoundIndex != 0xFFFF && MapDef[myloop].MapSoundIndex != 0x0000);
-						Songs[ii].SongOffset[Bytestoread - 1] = 0xFFFF;
+						Songs[ii].SongOffset[SectionCount - 1] = 0xFFFF;
 
 						if (MapDef[myloop].MapSoundIndex == 0xFFFF)
 						{
