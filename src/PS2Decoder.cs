@@ -57,12 +57,12 @@ namespace TestPlayer
             var inputBuffer = new byte[16];
 
             uint i = 0;
-            bool Useless;
+            bool EmptyFrame;
             bool LoopFlag;
             long ReadSize;
 
-            ulong NibbleIndex = 0;
-            short nibble;
+            ulong ByteIndex = 0;
+            short Sample;
 
             ADPCMFile.ChannelLeft.OutputBufferWriteOffset = 0;
             ADPCMFile.ChannelRight.OutputBufferWriteOffset = 0;
@@ -106,16 +106,15 @@ namespace TestPlayer
                     ADPCMFile.ChannelRight.InputDoneOffsetSaveForLoop = ADPCMFile.ChannelRight.InputDoneOffset;
 
                 }
-                Useless = true;
+                EmptyFrame = true;
                 if (ReadSize != 0)
                 {
-                    //isEmptyMono
                     for (i = 0; i < 16; i++)
                     {
                         if (inputBuffer[i] != 0)
                         {
 
-                            Useless = false;
+                            EmptyFrame = false;
                         }
                     }
                 }
@@ -147,7 +146,7 @@ namespace TestPlayer
                     }
 
                 }
-                if (ReadSize == 0 || Useless)
+                if (ReadSize == 0 || EmptyFrame)
                 {
                     if (ADPCMFile.LoopSet && ADPCMFile.CanLoop)
                     { /* Empty Frame There */
@@ -159,7 +158,6 @@ namespace TestPlayer
                                 ADPCMFile.CanLoop = false;
                             }
                             ADPCMFile.ChannelLeft.InputFileReadOffset = ADPCMFile.LoopStart; /* back to the position to loop */
-                            ADPCMFile.ChannelRight.InputFileReadOffset = ADPCMFile.ChannelLeft.InputFileReadOffset + ADPCMFile.Interleave; /* back to the position to loop */
                             ADPCMFile.ChannelRight.InputFileReadOffset = ADPCMFile.ChannelLeft.InputFileReadOffset + ADPCMFile.Interleave; /* back to the position to loop */
                             ADPCMFile.ChannelLeft.InputDoneOffset = ADPCMFile.ChannelLeft.InputDoneOffsetSaveForLoop;
                             ADPCMFile.ChannelRight.InputDoneOffset = ADPCMFile.ChannelRight.InputDoneOffsetSaveForLoop;
@@ -202,13 +200,13 @@ namespace TestPlayer
                 else
                 {//Sample decoding
 
-                    NibbleIndex = 0;
+                    ByteIndex = 0;
                     for (i = 0; i < 8; i++)
                     {
 
-                        nibble = (short)((inputBuffer[NibbleIndex + 1] << 8) | (inputBuffer[NibbleIndex]));
-                        ADPCMFile.ChannelLeft.ChannelBuffer[i + ADPCMFile.ChannelLeft.OutputBufferWriteOffset] = (short)nibble;
-                        NibbleIndex += 2;
+                        Sample = (short)((inputBuffer[ByteIndex + 1] << 8) | (inputBuffer[ByteIndex]));
+                        ADPCMFile.ChannelLeft.ChannelBuffer[i + ADPCMFile.ChannelLeft.OutputBufferWriteOffset] = Sample;
+                        ByteIndex += 2;
 
                     }
 
@@ -248,13 +246,13 @@ namespace TestPlayer
                     else
                     {//Sample decoding
 
-                        NibbleIndex = 0;
+                        ByteIndex = 0;
                         for (i = 0; i < 8; i++)
                         {
 
-                            nibble = (short)((inputBuffer[NibbleIndex + 1] << 8) | (inputBuffer[NibbleIndex]));
-                            ADPCMFile.ChannelRight.ChannelBuffer[i + ADPCMFile.ChannelRight.OutputBufferWriteOffset] = (short)nibble;
-                            NibbleIndex += 2;
+                            Sample = (short)((inputBuffer[ByteIndex + 1] << 8) | (inputBuffer[ByteIndex]));
+                            ADPCMFile.ChannelRight.ChannelBuffer[i + ADPCMFile.ChannelRight.OutputBufferWriteOffset] = Sample;
+                            ByteIndex += 2;
 
                         }
 
@@ -283,7 +281,7 @@ namespace TestPlayer
         {
 
             var inputBuffer = new byte[16];
-            var fileBuffer = new byte[0];
+            byte[] fileBuffer;
 
             int ReadSize = 0;
 
