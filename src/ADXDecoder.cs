@@ -5,30 +5,27 @@ namespace TestPlayer {
 		private uint ADXdecodebuffer(byte[] ADPCMBuffer, ADPCMChannel CurrentChannel)
 		{
 			int CurSample;
-			int[] coef1 = new int[2];
-
-			int[] coef2 = new int[2];
 
 			// Get sample scale value
-			int scale = (int)((ADPCMBuffer[0 + 0] << 8 | ADPCMBuffer[0 + 1]) * BASE_VOL);
+			int scale = (int)((ADPCMBuffer[0] << 8 | ADPCMBuffer[1]) * BASE_VOL);
 
 			// ADX correct factor for compressed data
-			coef1[0] = 29336;
-			coef2[0] = 13136;
+			int coef1 = 29336;
+			int coef2 = 13136;
 
 			// Start sample data decode
 			{
 				int Sample;
 				int sample_offset = 2;
-				int PreviousSampleIndex, ThisSampleIndex;
-				PreviousSampleIndex = CurrentChannel.PreviousSampleShort;
-				ThisSampleIndex = CurrentChannel.CurrentSampleShort;
+				int LastSample, SampleBeforeLast;
+				LastSample = CurrentChannel.PreviousSampleShort;
+				SampleBeforeLast = CurrentChannel.CurrentSampleShort;
 				for (var SampleLoop = 0; SampleLoop < 16; SampleLoop++)
 				{
 					Sample = ADPCMBuffer[SampleLoop + sample_offset] >> 4;
 					if ((Sample & 0x8) == 0x8)
 						Sample -= 0x10;
-					CurSample = Sample * scale + coef1[0] * PreviousSampleIndex - coef2[0] * ThisSampleIndex >> 14;
+					CurSample = Sample * scale + coef1 * LastSample - coef2 * SampleBeforeLast >> 14;
 
 					if (CurSample > 32767)
 					{
@@ -40,13 +37,13 @@ namespace TestPlayer {
 					}
 					CurrentChannel.ChannelBuffer[CurrentChannel.OutputBufferWriteOffset++] = (short)CurSample;
 
-					ThisSampleIndex = PreviousSampleIndex;
-					PreviousSampleIndex = CurSample;
+					SampleBeforeLast = LastSample;
+					LastSample = CurSample;
 
 					Sample = ADPCMBuffer[SampleLoop + sample_offset] & 15;
 					if ((Sample & 0x8) == 0x8)
 						Sample -= 0x10;
-					CurSample = Sample * scale + coef1[0] * PreviousSampleIndex - coef2[0] * ThisSampleIndex >> 14;
+					CurSample = Sample * scale + coef1 * LastSample - coef2 * SampleBeforeLast >> 14;
 
 					if (CurSample > 32767)
 					{
@@ -59,11 +56,11 @@ namespace TestPlayer {
 
 					CurrentChannel.ChannelBuffer[CurrentChannel.OutputBufferWriteOffset++] = (short)CurSample;
 
-					ThisSampleIndex = PreviousSampleIndex;
-					PreviousSampleIndex = CurSample;
+					SampleBeforeLast = LastSample;
+					LastSample = CurSample;
 				}
-				CurrentChannel.PreviousSampleShort = PreviousSampleIndex;
-				CurrentChannel.CurrentSampleShort = ThisSampleIndex;
+				CurrentChannel.PreviousSampleShort = LastSample;
+				CurrentChannel.CurrentSampleShort = SampleBeforeLast;
 
 			}
 			return 32;
