@@ -76,12 +76,12 @@ namespace TestPlayer
 		/// </summary>
 		private void ADPCM_DecodeBlock16(ADPCMChannel _AdpcmChannel, byte FilterRange, ref short[] SoundData)
 		{
-			int i , id, fid;
+			int i, filter, shift;
 			int sdindex = 0;
 			int type;
 			
-			id = FilterRange >> 4 & 0x0F;
-			fid = FilterRange   & 0x0F;
+			filter = FilterRange >> 4 & 0x0F;
+			shift = FilterRange   & 0x0F;
 			
 			int s0 = _AdpcmChannel.y0;
 			int s1 = _AdpcmChannel.y1;
@@ -93,17 +93,17 @@ namespace TestPlayer
 				int d, c, b, a;
 
 				// The nibble is placed in the top four bits of a short so that casting to short
-				// sign-extends it before the shift by fid.
-				type = (short)(ss & 0xF000)>>fid; type<<=(SH); a = type;
-				type = (short)((ss<<4) & 0xF000)>>fid; type<<=(SH); b = type;
-				type = (short)((ss<<8) & 0xF000)>>fid; type<<=(SH); c = type;
-				type = (short)((ss<<12) & 0xF000)>>fid; type<<=(SH); d = type;
+				// sign-extends it before the right shift.
+				type = (short)(ss & 0xF000)>>shift; type<<=(SH); a = type;
+				type = (short)((ss<<4) & 0xF000)>>shift; type<<=(SH); b = type;
+				type = (short)((ss<<8) & 0xF000)>>shift; type<<=(SH); c = type;
+				type = (short)((ss<<12) & 0xF000)>>shift; type<<=(SH); d = type;
 				
 				// Nibbles are used from low to high (d first), so the output order is d, c, b, a.
-				d = d - ((IK0(id)*s0 + IK1(id)*s1)>>(SHC));   s1 = s0; s0 = d;
-				c = c - ((IK0(id)*s0 + IK1(id)*s1)>>(SHC));   s1 = s0; s0 = c;
-				b = b - ((IK0(id)*s0 + IK1(id)*s1)>>(SHC));   s1 = s0; s0 = b;
-				a = a - ((IK0(id)*s0 + IK1(id)*s1)>>(SHC));   s1 = s0; s0 = a;
+				d = d - ((IK0(filter)*s0 + IK1(filter)*s1)>>(SHC));   s1 = s0; s0 = d;
+				c = c - ((IK0(filter)*s0 + IK1(filter)*s1)>>(SHC));   s1 = s0; s0 = c;
+				b = b - ((IK0(filter)*s0 + IK1(filter)*s1)>>(SHC));   s1 = s0; s0 = b;
+				a = a - ((IK0(filter)*s0 + IK1(filter)*s1)>>(SHC));   s1 = s0; s0 = a;
 
 				// The bounds are the 16-bit range times 16 (SH), so after >> SH the result fits a
 				// short. 524272 >> 4 gives 32767.
@@ -137,12 +137,12 @@ namespace TestPlayer
 			ushort i=0;
 			ushort l=0;
 			ushort l1;
-			// nbBitsRead is the number of block pairs per group: 4 for 4-bit data and 2 otherwise.
-			ushort nbBitsRead=2;
+			// nbBlockPairs is the number of block pairs per group: 4 for 4-bit data and 2 otherwise.
+			ushort nbBlockPairs=2;
 			
 			if(_AdpcmFile.XABits == 4)
 			{
-				nbBitsRead=4;	
+				nbBlockPairs=4;	
 			}
 
 			if(_AdpcmFile.NbOfChannels==2)
@@ -155,7 +155,7 @@ namespace TestPlayer
 					{
 						Array.Copy( buffer,l*128,pS,0,16);
 						
-						for( j = (ushort)0; j<nbBitsRead; j++)
+						for( j = (ushort)0; j<nbBlockPairs; j++)
 						{
 							i=0; l1=0;
 							for( i=0; i<7; i++)
@@ -186,7 +186,7 @@ namespace TestPlayer
 				{
 					Array.Copy( buffer,l*128,pS,0,16);
 						
-					for( j = (ushort)0; j<nbBitsRead; j++)
+					for( j = (ushort)0; j<nbBlockPairs; j++)
 					{
 						i=0; l1=0;
 						for( i=0; i<7; i++)
@@ -224,7 +224,7 @@ namespace TestPlayer
 					{
 						Array.Copy( buffer,l*128,pS,0,16);
 						
-						for( j = (ushort)0; j<nbBitsRead; j++)
+						for( j = (ushort)0; j<nbBlockPairs; j++)
 						{
 							i=0; l1=0;
 							for( i=0; i<7; i++)
@@ -242,7 +242,7 @@ namespace TestPlayer
 				{
 					Array.Copy( buffer,l*128,pS,0,16);
 						
-					for( j = (ushort)0; j<nbBitsRead; j++)
+					for( j = (ushort)0; j<nbBlockPairs; j++)
 					{
 						i=0; l1=0;
 						for( i=0; i<7; i++)
@@ -320,7 +320,7 @@ namespace TestPlayer
 		/// </summary>
 		public void Init( ADPCMFile _ADPCMFile)
 		{
-			byte[] buffer = new byte[ (int)2352];
+			byte[] buffer = new byte[2352];
 			m_SubHeader = new SubHeader();
 			
 			_ADPCMFile.ChannelLeft.FileBinaryReader.BaseStream.Position = _ADPCMFile.StartOffset;
@@ -398,7 +398,7 @@ namespace TestPlayer
 		/// </summary>
 		public int FillXABuffer( ADPCMFile _AdpcmFile)
 		{
-			byte[] buffer = new byte[ (int)2352];
+			byte[] buffer = new byte[2352];
 			int bytesread=0;
 			
 			m_SubHeader = new SubHeader();
