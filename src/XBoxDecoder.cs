@@ -138,19 +138,19 @@ namespace TestPlayer
 			ADPCMFile.ChannelLeft.OutputBufferWriteOffset=0;
 			ADPCMFile.ChannelRight.OutputBufferWriteOffset=0;
 
-			ADPCMFile.ChannelLeft.FileBinaryReader.BaseStream.Position = (long)ADPCMFile.ChannelLeft.InputFileReadOffset;
+			ADPCMFile.ChannelLeft.FileBinaryReader.BaseStream.Position = ADPCMFile.ChannelLeft.InputFileReadOffset;
 			
-			if( (ADPCMFile.ChannelLeft.FileBinaryReader.BaseStream.Position - ADPCMFile.StartOffset) > (long)ADPCMFile.FileLength)
+			if( (ADPCMFile.ChannelLeft.FileBinaryReader.BaseStream.Position - ADPCMFile.StartOffset) > ADPCMFile.FileLength)
 				return 0;
 		
 			do
 			{
 				// Reaching exactly FileLength returns the samples decoded so far.
-				if( (ADPCMFile.ChannelLeft.FileBinaryReader.BaseStream.Position - ADPCMFile.StartOffset) == (long)ADPCMFile.FileLength)
+				if( (ADPCMFile.ChannelLeft.FileBinaryReader.BaseStream.Position - ADPCMFile.StartOffset) == ADPCMFile.FileLength)
 					return (int)(ADPCMFile.ChannelLeft.OutputBufferWriteOffset * (2*ADPCMFile.NbOfChannels));
 
 				ADPCMFile.ChannelLeft.FileBinaryReader.Read(buffer, 0, XBOX_ADPCM_SRCSIZE * (int)ADPCMFile.NbOfChannels);
-				ADPCMFile.ChannelLeft.InputFileReadOffset += 36 * ADPCMFile.NbOfChannels;
+				ADPCMFile.ChannelLeft.InputFileReadOffset += XBOX_ADPCM_SRCSIZE * ADPCMFile.NbOfChannels;
 
 				length = TXboxAdpcmDecoder_Decode_Memory (buffer, ADPCMFile);
 
