@@ -20,7 +20,7 @@ namespace TestPlayer
 
         public delegate void UpdateProgress(Int64 value, Int64 max);
 
-        private bool m_bolStop, m_CheckForInterleave, m_XASearchEmtyBuffer;
+        private bool m_bolStop, m_CheckForInterleave, m_XASearchEmptyBuffer;
 
         public bool StopProcessNow
         {
@@ -36,8 +36,8 @@ namespace TestPlayer
 
         public bool XASearchEmptyBuffer
         {
-            get { return m_XASearchEmtyBuffer; }
-            set { m_XASearchEmtyBuffer = value; }
+            get { return m_XASearchEmptyBuffer; }
+            set { m_XASearchEmptyBuffer = value; }
         }
 
         public void RipFile(string sFullPath, FileFound filefound, UpdateProgress updatep)
@@ -100,16 +100,16 @@ namespace TestPlayer
                         string sMihPath = Path.Combine(Path.GetDirectoryName(sFullPath), Path.GetFileNameWithoutExtension(sFullPath).ToUpper() + ".MIH");
                         if (File.Exists(sMihPath))
                         {
-                            Stream sMiB = new FileStream(sMihPath, FileMode.Open, FileAccess.Read);
-                            BinaryReader fMiB = new BinaryReader(sMiB);
+                            Stream sMih = new FileStream(sMihPath, FileMode.Open, FileAccess.Read);
+                            BinaryReader fMih = new BinaryReader(sMih);
 
                             adpcmfile.ADPCMType = ADPCMFile.ADPCM_TYPE.MIB;
-                            fMiB.ReadInt32();
-                            fMiB.ReadInt32();
-                            adpcmfile.NbOfChannels = fMiB.ReadUInt32();
-                            adpcmfile.SampleRate = fMiB.ReadInt32();
-                            adpcmfile.Interleave = fMiB.ReadUInt32();
-                            adpcmfile.LoopStart = fMiB.ReadUInt32();
+                            fMih.ReadInt32();
+                            fMih.ReadInt32();
+                            adpcmfile.NbOfChannels = fMih.ReadUInt32();
+                            adpcmfile.SampleRate = fMih.ReadInt32();
+                            adpcmfile.Interleave = fMih.ReadUInt32();
+                            adpcmfile.LoopStart = fMih.ReadUInt32();
                             if (adpcmfile.LoopStart == 0) adpcmfile.CanLoop = false;
                             else adpcmfile.CanLoop = true;
 
@@ -117,8 +117,8 @@ namespace TestPlayer
                             // TotalSamples is the number of 16-byte frames of all channels times 28.
                             adpcmfile.TotalSamples = (uint)(i64SourceLength / 16 * 28);
 
-                            fMiB.Close();
-                            fMiB = null;
+                            fMih.Close();
+                            fMih = null;
 
                             filefound(adpcmfile);
                         }
@@ -543,7 +543,7 @@ namespace TestPlayer
                                         // Only a value of 0x10 at offset 8 marks the stream as
                                         // compressed ADPCM. Any other value is handled as PCM,
                                         // counting bytes per channel as samples.
-                                        adpcmfile.Compressed = (ReadLong(ref ripbuffer, dwTempDouble + 8) == 0x10) ? true : false;
+                                        adpcmfile.Compressed = ReadLong(ref ripbuffer, dwTempDouble + 8) == 0x10;
 
                                         adpcmfile.FileLength = ReadLong(ref ripbuffer, dwTempDouble + 36);
                                         adpcmfile.Interleave = ReadLong(ref ripbuffer, dwTempDouble + 20);
@@ -1627,7 +1627,7 @@ namespace TestPlayer
 
                     if (bolDataPresent == false)
                     {
-                        if (m_XASearchEmtyBuffer)
+                        if (m_XASearchEmptyBuffer)
                         {
                             // This looks at the last 176 bytes of the 2352-byte raw sector.
                             // Sixteen 0x0C bytes followed by 112 zero bytes there mark the end of
