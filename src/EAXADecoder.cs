@@ -595,7 +595,7 @@ namespace TestPlayer
 			uint LmapIndexOffset = 0;
 			uint LimapIndexOffset = 0;
 			uint Lc = 0;
-			uint SectionCount = 0;
+			uint SongOffsetCount = 0;
 			int WVersion = 0;
 			bool IsBigEndian = false;
 			byte[] mpfData = new byte[fs.Length];
@@ -778,14 +778,14 @@ namespace TestPlayer
 				{
 					try
 					{
-						SectionCount = 0;
+						SongOffsetCount = 0;
 						Songs[ii].SongID = ii;
 						Songs[ii].BeginIndex = myloop;
 						do
 						{
 							if (MapDef[myloop].MapSoundIndex != 0xFFFD)
 							{
-								SectionCount++;
+								SongOffsetCount++;
 								if (MapDef[myloop].MapNumberOfRecords != 0)
 								{
 									if (MapDef[myloop].MapCurrentRecord < MapDef[myloop].MapNumberOfRecords)
@@ -805,9 +805,9 @@ namespace TestPlayer
 							MapDef[i].MapCurrentRecord = 0;
 						//count finished
 						myloop = Songs[ii].BeginIndex;
-						Songs[ii].SongOffset = new uint[SectionCount];
+						Songs[ii].SongOffset = new uint[SongOffsetCount];
 						Songs[ii].CurrentIndex = 0;
-						SectionCount = 0;
+						SongOffsetCount = 0;
 						do
 						{
 							tmploop = myloop;
@@ -827,12 +827,12 @@ namespace TestPlayer
 									if (MapDef[myloop].MapSoundIndex == 0xFFFD)
 										myloop++;
 								} while (MapDef[myloop].MapSoundIndex == 0xFFFD); // This is to fix Tiesto - Club Life 3 weird (old) MPF
-								Songs[ii].SongOffset[SectionCount++] = (MapDef[myloop].MapSoundIndex - 1);
+								Songs[ii].SongOffset[SongOffsetCount++] = (MapDef[myloop].MapSoundIndex - 1);
 							}
 							else
 								myloop++;
 						} while (MapDef[myloop].MapSoundIndex != 0xFFFF && MapDef[myloop].MapSoundIndex != 0x0000);
-						Songs[ii].SongOffset[SectionCount - 1] = 0xFFFF;
+						Songs[ii].SongOffset[SongOffsetCount - 1] = 0xFFFF;
 
 						if (MapDef[myloop].MapSoundIndex == 0xFFFF)
 						{
