@@ -176,7 +176,7 @@ namespace TestPlayer {
 				}
 				else
 				{
-					ADPCMFile.CanLoop = ReadLongBE(ref Buffer, 0x18) == 0x00000000 ? false : true;
+					ADPCMFile.CanLoop = ReadLongBE(ref Buffer, 0x18) != 0x00000000;
 					ADPCMFile.LoopStart = ReadLongBE(ref Buffer, 0x1C) * ADPCMFile.NbOfChannels * 18 / 32;
 					ADPCMFile.LoopEnd = ReadLongBE(ref Buffer, 0x28);
 				}
@@ -189,7 +189,7 @@ namespace TestPlayer {
 				}
 				else
 				{
-					ADPCMFile.CanLoop = ReadLongBE(ref Buffer, 0x24) == 0x00000000 ? false : true;
+					ADPCMFile.CanLoop = ReadLongBE(ref Buffer, 0x24) != 0x00000000;
 					ADPCMFile.LoopStart = ReadLongBE(ref Buffer, 0x28) * ADPCMFile.NbOfChannels * 18 / 32;
 					ADPCMFile.LoopEnd = ReadLongBE(ref Buffer, 0x34);
 				}
